@@ -9,7 +9,7 @@ namespace OpenLauncher.Content
     public enum ContentSource { Modrinth, CurseForge }
 
     /// <summary>内容类型。</summary>
-    public enum ContentType { Mod, Modpack, ResourcePack, ShaderPack }
+    public enum ContentType { Mod, Modpack, ResourcePack, Shader, DataPack }
 
     /// <summary>项目（搜索/详情通用）。</summary>
     public class ContentProject

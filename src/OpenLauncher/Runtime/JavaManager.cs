@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using OpenLauncher.Core;
 
@@ -21,5 +23,15 @@ namespace OpenLauncher.Game {
                 Arch = n["arch"].Str, Vendor = n["vendor"].Str, IsJdk = n["jdk"].Bool };
         }
         internal JavaInfo Copy() { return (JavaInfo)MemberwiseClone(); }
+    }
+
+    /// <summary>本机 Java 的查找、识别与下载。</summary>
+    public static class JavaManager {
+        public static List<JavaInfo> Known => throw new NotImplementedException("[java]");
+        public static Task ScanAsync(bool force = false) => throw new NotImplementedException("[java]");
+        public static JavaInfo Inspect(string path) => throw new NotImplementedException("[java]");
+        public static JavaInfo AddManual(string path) => throw new NotImplementedException("[java]");
+        public static Task<JavaInfo> EnsureAsync(int major, string component, bool needX86, LauncherTask task, double from, double to) => throw new NotImplementedException("[java]");
+        public static Task<JavaInfo> DownloadAsync(int major, string component, LauncherTask task, double from, double to) => throw new NotImplementedException("[java]");
     }
 }

@@ -226,7 +226,7 @@ namespace OpenLauncher.Update
                 var cfg = payload["config"];
                 if (cfg["mirrors"].IsArr) { Settings.Set("mirror.remote", cfg["mirrors"].Clone()); Mirrors.Reload(); }
                 if (cfg["updateSources"].IsArr) Settings.SetList("update.remoteSources", cfg["updateSources"].StrList());
-                if (cfg["zhNames"].IsObj) Settings.Set("content.remoteZhNames", cfg["zhNames"].Clone());
+                if (cfg["zhNames"].IsObj) { Settings.Set("content.remoteZhNames", cfg["zhNames"].Clone()); Content.ZhNames.Reload(); }
                 var addKeys = payload["keys"]["add"].StrList();
                 if (addKeys.Count > 0)
                 {

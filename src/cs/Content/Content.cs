@@ -405,7 +405,7 @@ namespace OpenLauncher.Content
                 try
                 {
                     p = src == ContentSource.Modrinth
-                        ? await _modrinth.GetProjectAsync(projectId, ct, tooltip: false).ConfigureAwait(false)
+                        ? await _modrinth.GetProjectAsync(projectId, ct, withAuthor: false).ConfigureAwait(false)
                         : await _curseForge.GetProjectAsync(projectId, ct).ConfigureAwait(false);
                     if (p.Title != null) _titles[ContentIndex.Key(src, projectId)] = p.Title;
                 }

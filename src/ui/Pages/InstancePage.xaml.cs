@@ -78,7 +78,7 @@ namespace OpenLauncher.UI.Pages
             TaskManager.Start("补全 " + inst.Id, async t =>
             {
                 inst.Reload();
-                await GameFiles.CompleteAsync(inst.Repo, inst.Info, t);
+                await GameFiles.CompleteAsync(inst.Repo, inst.Info, t, 0, 1);
             });
             MainWindow.Current.ToggleTasks(true);
         }

@@ -57,3 +57,10 @@ public class CrashResult
         return sb.ToString();
     }
 }
+
+/// <summary>游戏崩溃分析。</summary>
+public static class CrashAnalyzer
+{
+    public static CrashResult Analyze(Instance inst, string output, int exitCode, DateTime startTime, JavaInfo java = null) => throw new NotImplementedException("[crash]");
+    public static string ExportReport(Instance inst, string output, CrashResult result, JavaInfo java) => throw new NotImplementedException("[crash]");
+}

@@ -162,8 +162,8 @@ namespace OpenLauncher.Game
             // 文件
             task.Report(0.3, "补全游戏文件…");
             if (!inst.Settings["skipFileCheck"].Bool)
-                await GameFiles.CompleteAsync(repo, info, task, 0.30, 0.75, verifyHash: true,
-                    libraryClientOnly: true, arch: java.Arch).ConfigureAwait(false);
+                await GameFiles.CompleteAsync(repo, info, task, 0.30, 0.75, includeAssets: true,
+                    quickCheck: false, arch: java.Arch).ConfigureAwait(false);
 
             // 账号
             task.Report(0.75, "登录账号…");

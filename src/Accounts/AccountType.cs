@@ -1,0 +1,4 @@
+namespace OpenLauncher.Accounts
+{
+    public enum AccountType { Offline, Microsoft, Yggdrasil }
+}

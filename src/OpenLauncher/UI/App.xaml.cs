@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace OpenLauncher.UI
+{
+    public partial class App : Application
+    {
+    }
+}
