@@ -39,6 +39,8 @@ public sealed class LocalServer : IDisposable
     public void Handle(string path, Func<Request, (int status, string body)> handler) =>
         _routes[path] = r => { var (s, b) = handler(r); return (s, Encoding.UTF8.GetBytes(b ?? "")); };
     public void Remove(string path) => _routes.TryRemove(path, out _);
+    private readonly ConcurrentDictionary<string, (string name, string value)> _headers = new();
+    public void Header(string path, string name, string value) => _headers[path] = (name, value);
     public int Count(string path) => System.Linq.Enumerable.Count(Requests, r => r.Path == path);
 
     private async Task LoopAsync()
@@ -58,6 +60,7 @@ public sealed class LocalServer : IDisposable
                 Requests.Enqueue(req);
                 var (status, bytes) = _routes.TryGetValue(req.Path, out var h) ? h(req) : (404, Encoding.UTF8.GetBytes("{}"));
                 ctx.Response.StatusCode = status;
+                if (_headers.TryGetValue(req.Path, out var hd)) ctx.Response.Headers[hd.name] = hd.value;
                 ctx.Response.ContentLength64 = bytes.Length;
                 ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             }

@@ -37,7 +37,7 @@ public static class Http
         IDictionary<string, string> headers = null, bool mirror = true, int timeoutSeconds = 30)
     {
         var text = await SendAsync(url, () => null, headers, ct, mirror, timeoutSeconds).ConfigureAwait(false);
-        return JNode.Parse(text);
+        return Json(text);
     }
 
     public static Task<string> GetStringAsync(string url, CancellationToken ct = default) =>
@@ -49,14 +49,17 @@ public static class Http
         var json = body.ToJson(false);
         var text = await SendAsync(url, () => new StringContent(json, Encoding.UTF8, "application/json"),
             headers, ct, mirror, timeoutSeconds).ConfigureAwait(false);
-        return JNode.Parse(text);
+        return Json(text);
     }
 
     public static async Task<JNode> PostFormAsync(string url, IDictionary<string, string> form, CancellationToken ct = default)
     {
         var text = await SendAsync(url, () => new FormUrlEncodedContent(form), null, ct, true, 30).ConfigureAwait(false);
-        return JNode.Parse(text);
+        return Json(text);
     }
+
+    /// <summary>空的应答（如 204）得到空节点。</summary>
+    private static JNode Json(string text) => string.IsNullOrWhiteSpace(text) ? JNode.Null : JNode.Parse(text);
 
     /// <summary>拼查询串；值为 null 的参数省略。</summary>
     public static string Query(params (string key, string value)[] items) =>
