@@ -91,4 +91,20 @@ internal static class FakeMojang
         VersionList.GetMinecraftAsync(true).GetAwaiter().GetResult();
         return json;
     }
+
+    /// <summary>摆好 Fabric 的元数据（加载器 <paramref name="lv"/>）和它的 maven。</summary>
+    public static void SetupFabric(LocalServer srv, string mc, string lv)
+    {
+        srv.Mirror("https://meta.fabricmc.net/", "fmeta");
+        srv.Mirror("https://maven.fabricmc.net/", "fmaven");
+        srv.Serve($"/fmeta/v2/versions/loader/{mc}/{lv}/profile/json", JNode.Obj()
+            .Set("id", $"fabric-loader-{lv}-{mc}").Set("inheritsFrom", mc).Set("type", "release")
+            .Set("mainClass", "net.fabricmc.loader.impl.launch.knot.KnotClient")
+            .Set("arguments", JNode.Obj().Set("game", JNode.Arr()).Set("jvm", JNode.Arr().Add("-DFabricMcEmu= net.minecraft.client.main.Main ")))
+            .Set("libraries", JNode.Arr()
+                .Add(JNode.Obj().Set("name", $"net.fabricmc:fabric-loader:{lv}").Set("url", "https://maven.fabricmc.net/"))
+                .Add(JNode.Obj().Set("name", $"net.fabricmc:intermediary:{mc}").Set("url", "https://maven.fabricmc.net/"))));
+        srv.Serve($"/fmaven/net/fabricmc/fabric-loader/{lv}/fabric-loader-{lv}.jar", Zip(("fabric.mod.json", "{}")));
+        srv.Serve($"/fmaven/net/fabricmc/intermediary/{mc}/intermediary-{mc}.jar", Zip(("mappings/mappings.tiny", "")));
+    }
 }

@@ -54,22 +54,11 @@ public class InstallTests
         using var srv = new LocalServer();
         using var dir = new TempDir();
         FakeMojang.Setup(srv, "1.20.2");
-        srv.Mirror("https://meta.fabricmc.net/", "fmeta");
-        srv.Mirror("https://maven.fabricmc.net/", "fmaven");
+        FakeMojang.SetupFabric(srv, "1.20.2", "0.15.11");
         srv.Mirror("https://api.modrinth.com/", "mr", "mod");
         srv.Mirror("https://cdn.modrinth.com/", "cdn", "mod");
-        srv.Serve("/fmeta/v2/versions/loader/1.20.2/0.15.11/profile/json", JNode.Parse(@"{
-            ""id"":""fabric-loader-0.15.11-1.20.2"",""inheritsFrom"":""1.20.2"",""type"":""release"",
-            ""mainClass"":""net.fabricmc.loader.impl.launch.knot.KnotClient"",
-            ""arguments"":{""game"":[],""jvm"":[""-DFabricMcEmu= net.minecraft.client.main.Main ""]},
-            ""libraries"":[{""name"":""net.fabricmc:fabric-loader:0.15.11"",""url"":""https://maven.fabricmc.net/""},
-                           {""name"":""net.fabricmc:intermediary:1.20.2"",""url"":""https://maven.fabricmc.net/""}]}"));
-        srv.Serve("/fmaven/net/fabricmc/fabric-loader/0.15.11/fabric-loader-0.15.11.jar", FakeMojang.Zip(("fabric.mod.json", "{}")));
-        srv.Serve("/fmaven/net/fabricmc/intermediary/1.20.2/intermediary-1.20.2.jar", FakeMojang.Zip(("mappings/mappings.tiny", "")));
         var api = FakeMojang.Zip(("fabric.mod.json", "{\"id\":\"fabric-api\"}"));
-        srv.Serve("/cdn/data/P7dR8mSH/versions/v1/fabric-api-0.90.0.jar", api);
-        srv.Serve("/mr/v2/project/fabric-api/version", "[{\"id\":\"v1\",\"project_id\":\"P7dR8mSH\",\"name\":\"Fabric API 0.90.0\",\"version_number\":\"0.90.0\",\"version_type\":\"release\",\"date_published\":\"2023-10-01T00:00:00Z\",\"loaders\":[\"fabric\"],\"game_versions\":[\"1.20.2\"],\"dependencies\":[],"
-            + "\"files\":[{\"url\":\"https://cdn.modrinth.com/data/P7dR8mSH/versions/v1/fabric-api-0.90.0.jar\",\"filename\":\"fabric-api-0.90.0.jar\",\"primary\":true,\"size\":" + api.Length + ",\"hashes\":{\"sha1\":\"" + FakeMojang.Sha1(api) + "\"}}]}]");
+        srv.Serve("/mr/v2/project/fabric-api/version", JNode.Arr().Add(ContentTests.MrVersion(srv, "P7dR8mSH", "v1", "fabric-api-0.90.0.jar", api, mc: "1.20.2")));
         var repo = new GameRepo(dir.Path);
 
         var req = new InstallRequest { Repo = repo, McVersion = "1.20.2", Loader = LoaderType.Fabric, LoaderVersion = "0.15.11" };
