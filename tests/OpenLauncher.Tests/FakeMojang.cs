@@ -14,12 +14,15 @@ internal static class FakeMojang
 {
     public static string Sha1(byte[] b) => Convert.ToHexString(SHA1.HashData(b)).ToLowerInvariant();
 
-    public static byte[] Zip(params (string name, string text)[] entries)
+    public static byte[] Zip(params (string name, string text)[] entries) =>
+        Zip(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(entries, e => (e.name, Encoding.UTF8.GetBytes(e.text)))));
+
+    public static byte[] Zip(params (string name, byte[] data)[] entries)
     {
         using var ms = new MemoryStream();
         using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            foreach (var (name, text) in entries)
-                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(text);
+            foreach (var (name, data) in entries)
+                using (var s = zip.CreateEntry(name).Open()) s.Write(data);
         return ms.ToArray();
     }
 

@@ -13,14 +13,6 @@ namespace OpenLauncher.Tests;
 
 public class ForgeTests
 {
-    static byte[] Zip(params (string name, byte[] data)[] entries)
-    {
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            foreach (var (name, data) in entries)
-                using (var s = zip.CreateEntry(name).Open()) s.Write(data);
-        return ms.ToArray();
-    }
     static byte[] T(string s) => Encoding.UTF8.GetBytes(s);
     static JNode Art(string rel, byte[] data, string url) =>
         JNode.Obj().Set("path", rel).Set("url", url).Set("sha1", FakeMojang.Sha1(data)).Set("size", data.Length);
@@ -52,7 +44,7 @@ public class ForgeTests
                 .Set("downloads", JNode.Obj().Set("artifact", Art("net/minecraftforge/installertools/1.3.0/installertools-1.3.0.jar", T("tools"),
                     "https://maven.minecraftforge.net/net/minecraftforge/installertools/1.3.0/installertools-1.3.0.jar")))));
         srv.Serve("/forge/net/minecraftforge/forge/1.20.1-47.2.0/forge-1.20.1-47.2.0-installer.jar",
-            Zip(("install_profile.json", T(profile.ToJson())), ("version.json", T(version.ToJson())), ("maven/" + uRel, universal)));
+            FakeMojang.Zip(("install_profile.json", T(profile.ToJson())), ("version.json", T(version.ToJson())), ("maven/" + uRel, universal)));
         var optifine = FakeMojang.Zip(("optifine/OptiFineTweaker.class", "x"));
         srv.Serve("/bmcl/optifine/1.20.1/HD_U/I6", optifine);
         var repo = new GameRepo(dir.Path);
@@ -93,7 +85,7 @@ public class ForgeTests
                     .Add(JNode.Obj().Set("name", "net.minecraft:launchwrapper:1.12").Set("serverreq", true))
                     .Add(JNode.Obj().Set("name", "lzma:lzma:0.0.1").Set("clientreq", false))));
         srv.Serve("/forge/net/minecraftforge/forge/1.12.2-14.23.5.2860/forge-1.12.2-14.23.5.2860-installer.jar",
-            Zip(("install_profile.json", T(profile.ToJson())), ("forge-1.12.2-14.23.5.2860-universal.jar", universal)));
+            FakeMojang.Zip(("install_profile.json", T(profile.ToJson())), ("forge-1.12.2-14.23.5.2860-universal.jar", universal)));
         var repo = new GameRepo(dir.Path);
 
         var id = await Installer.InstallAsync(new InstallRequest { Repo = repo, McVersion = "1.12.2", Loader = LoaderType.Forge, LoaderVersion = "14.23.5.2860" }, new LauncherTask());
@@ -125,7 +117,7 @@ public class ForgeTests
         Assert.Equal("49.0.19", list[1].Forge);
 
         var lw = T("launchwrapper-of");
-        var jar = Zip(("optifine/OptiFineTweaker.class", T("x")), ("launchwrapper-of.txt", T("2.3")), ("launchwrapper-of-2.3.jar", lw));
+        var jar = FakeMojang.Zip(("optifine/OptiFineTweaker.class", T("x")), ("launchwrapper-of.txt", T("2.3")), ("launchwrapper-of-2.3.jar", lw));
         srv.Serve("/bmcl/optifine/1.20.4/HD_U/I7", jar);
         var repo = new GameRepo(dir.Path);
         var id = await Installer.InstallAsync(new InstallRequest { Repo = repo, McVersion = "1.20.4", OptiFineVersion = "HD_U_I7", Name = "1.20.4-OptiFine_HD_U_I7" }, new LauncherTask());

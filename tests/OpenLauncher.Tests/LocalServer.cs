@@ -100,5 +100,11 @@ public sealed class TempDir : IDisposable
         System.IO.File.WriteAllText(p, text);
         return p;
     }
-    public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    public void Dispose()
+    {
+        try { Directory.Delete(Path, true); } catch { }
+        // Windows 形式的路径（PathGuard、Maven 拼的反斜杠）在这里落成了目录旁边名字带反斜杠的文件
+        foreach (var f in Directory.GetFiles(System.IO.Path.GetDirectoryName(Path)))
+            if (f.StartsWith(Path + "\\")) try { System.IO.File.Delete(f); } catch { }
+    }
 }

@@ -14,14 +14,6 @@ public class ModpackTests
 {
     const string Mc = "1.20.3", Fabric = "0.15.11";
 
-    static byte[] Pack(params (string name, byte[] data)[] entries)
-    {
-        using var ms = new MemoryStream();
-        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
-            foreach (var (name, data) in entries)
-                using (var s = zip.CreateEntry(name).Open()) s.Write(data);
-        return ms.ToArray();
-    }
     static byte[] T(string s) => Encoding.UTF8.GetBytes(s);
 
     /// <summary>本地的 Mojang、Fabric 和 Modrinth；sodium 在 Modrinth 上（哈希可查），返回它的内容。</summary>
@@ -41,7 +33,7 @@ public class ModpackTests
         return sodium;
     }
 
-    static byte[] Mrpack(byte[] sodium, string path = "mods/sodium.jar") => Pack(
+    static byte[] Mrpack(byte[] sodium, string path = "mods/sodium.jar") => FakeMojang.Zip(
         ("modrinth.index.json", T(JNode.Obj().Set("formatVersion", 1).Set("game", "minecraft").Set("versionId", "1.0").Set("name", "Test Pack")
             .Set("dependencies", JNode.Obj().Set("minecraft", Mc).Set("fabric-loader", Fabric))
             .Set("files", JNode.Arr()
@@ -111,7 +103,7 @@ public class ModpackTests
                 .Add(JNode.Obj().Set("projectID", 333).Set("fileID", 444).Set("required", true))
                 .Add(JNode.Obj().Set("projectID", 555).Set("fileID", 666).Set("required", false)));
         var file = Path.Combine(dir.Path, "cf.zip");
-        File.WriteAllBytes(file, Pack(("manifest.json", T(manifest.ToJson())), ("overrides/config/b.txt", T("cf override"))));
+        File.WriteAllBytes(file, FakeMojang.Zip(("manifest.json", T(manifest.ToJson())), ("overrides/config/b.txt", T("cf override"))));
         var repo = new GameRepo(Path.Combine(dir.Path, "mc"));
 
         var id = await ModpackImporter.ImportAsync(repo, file, null, new LauncherTask());
