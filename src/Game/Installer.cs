@@ -244,19 +244,9 @@ namespace OpenLauncher.Game
                         main = (Util.ReadZipText(z, "META-INF/MANIFEST.MF") ?? "").Split('\n')
                             .Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Main-Class:"))?.Substring("Main-Class:".Length).Trim()
                             ?? throw new InvalidDataException("处理器 " + p["jar"].Str + " 没有 Main-Class");
-                    var psi = new ProcessStartInfo(java.JavaExePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = tmp };
-                    psi.ArgumentList.Add("-cp");
-                    psi.ArgumentList.Add(string.Join(";", new[] { jar }.Concat(p["classpath"].StrList().Select(c => Maven.Parse(c).LocalPath(repo.Libraries)))));
-                    psi.ArgumentList.Add(main);
-                    foreach (var a in p["args"].StrList()) psi.ArgumentList.Add(Value(a, data, repo));
-                    using (var proc = Process.Start(psi))
-                    {
-                        var err = proc.StandardError.ReadToEndAsync();
-                        var outText = await proc.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
-                        await proc.WaitForExitAsync(task?.Token ?? default).ConfigureAwait(false);
-                        if (proc.ExitCode != 0)
-                            throw new Exception("安装器处理器 " + p["jar"].Str + " 运行失败（退出码 " + proc.ExitCode + "）：" + Tail(outText + "\n" + await err.ConfigureAwait(false)));
-                    }
+                    var cp = string.Join(";", new[] { jar }.Concat(p["classpath"].StrList().Select(c => Maven.Parse(c).LocalPath(repo.Libraries))));
+                    await RunJavaAsync(java, new[] { "-cp", cp, main }.Concat(p["args"].StrList().Select(a => Value(a, data, repo))),
+                        "安装器处理器 " + p["jar"].Str, task?.Token ?? default).ConfigureAwait(false);
                     foreach (var o in outputs)
                         if (!File.Exists(Util.LP(o.file)) || !string.Equals(Util.Sha1File(o.file), o.sha1, StringComparison.OrdinalIgnoreCase))
                             throw new Exception("安装器处理器的输出校验失败：" + Path.GetFileName(o.file));
@@ -278,10 +268,20 @@ namespace OpenLauncher.Game
             return Regex.Replace(v, @"\{(\w+)\}", m => data.TryGetValue(m.Groups[1].Value, out var d) ? d : m.Value);
         }
 
-        private static string Tail(string text)
+        /// <summary>用 java 运行一个安装工具（Forge 处理器、OptiFine Patcher）；失败时带上输出的最后几行抛出。</summary>
+        internal static async Task RunJavaAsync(JavaInfo java, IEnumerable<string> args, string what, System.Threading.CancellationToken ct)
         {
-            var lines = text.Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0).ToList();
-            return string.Join("\n", lines.Skip(Math.Max(0, lines.Count - 5)));
+            var psi = new ProcessStartInfo(java.JavaExePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in args) psi.ArgumentList.Add(a);
+            using (var proc = Process.Start(psi))
+            {
+                var err = proc.StandardError.ReadToEndAsync();
+                var output = await proc.StandardOutput.ReadToEndAsync().ConfigureAwait(false) + "\n" + await err.ConfigureAwait(false);
+                await proc.WaitForExitAsync(ct).ConfigureAwait(false);
+                if (proc.ExitCode == 0) return;
+                var lines = output.Split('\n').Select(l => l.TrimEnd()).Where(l => l.Length > 0).ToList();
+                throw new Exception(what + " 运行失败（退出码 " + proc.ExitCode + "）：" + string.Join("\n", lines.Skip(Math.Max(0, lines.Count - 5))));
+            }
         }
     }
 }

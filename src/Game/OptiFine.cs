@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -103,16 +102,9 @@ namespace OpenLauncher.Game
                 {
                     // 新版 OptiFine 需要对照原版客户端打补丁，生成真正的库文件
                     var java = await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, false, task, to, to).ConfigureAwait(false);
-                    var psi = new ProcessStartInfo(java.JavaExePath) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
-                    foreach (var a in new[] { "-cp", jar, "optifine.Patcher", repo.VersionJar(info.Id), jar, target }) psi.ArgumentList.Add(a);
-                    using (var p = Process.Start(psi))
-                    {
-                        var err = p.StandardError.ReadToEndAsync();
-                        await p.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
-                        await p.WaitForExitAsync().ConfigureAwait(false);
-                        if (p.ExitCode != 0 || !File.Exists(Util.LP(target)))
-                            throw new Exception("OptiFine 打补丁失败：" + (await err.ConfigureAwait(false)).Trim());
-                    }
+                    await Installer.RunJavaAsync(java, new[] { "-cp", jar, "optifine.Patcher", repo.VersionJar(info.Id), jar, target },
+                        "OptiFine 补丁程序", task?.Token ?? default).ConfigureAwait(false);
+                    if (!File.Exists(Util.LP(target))) throw new Exception("OptiFine 打补丁失败：没有生成 " + Path.GetFileName(target));
                 }
                 Util.TryDelete(jar);
             };
