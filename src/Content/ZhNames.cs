@@ -48,11 +48,11 @@ namespace OpenLauncher.Content
                     }
                 }
                 catch (Exception ex) { Log.Warn("读取内置中文词表失败：" + ex.Message); }
+                try { Merge(map, JNode.Obj().Set("entries", Settings.GetNode("content.remoteZhNames"))); }
+                catch { }
                 try { if (File.Exists(OverrideFile)) Merge(map, JNode.ParseFile(OverrideFile)); }
                 catch (Exception ex) { Log.Warn("读取中文词表失败：" + ex.Message); }
 
-                try { Merge(map, JNode.Obj().Set("entries", Settings.GetNode("content.remoteZhNames"))); }
-                catch { }
                 try { Merge(map, JNode.Obj().Set("entries", Settings.GetNode("content.zhNames"))); }
                 catch { }
 

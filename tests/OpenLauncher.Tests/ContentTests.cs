@@ -62,6 +62,26 @@ public class ContentTests
     }
 
     [Fact]
+    public void ZhNames_RemoteListMergedUserWins()
+    {
+        try
+        {
+            Settings.Set("content.remoteZhNames", JNode.Obj().Set("光影", "remote-shader").Set("新词", "newword"));
+            Settings.Set("content.zhNames", JNode.Obj().Set("光影", "mine"));
+            ZhNames.Reload();
+            Assert.Equal("mine", ZhNames.Translate("光影"));
+            Assert.Equal("newword", ZhNames.Translate("新词"));
+            Assert.Equal("minimap", ZhNames.Translate("小地图"));       // 内置词表
+        }
+        finally
+        {
+            Settings.Set("content.remoteZhNames", JNode.Null);
+            Settings.Set("content.zhNames", JNode.Null);
+            ZhNames.Reload();
+        }
+    }
+
+    [Fact]
     public async Task Install_WithRequiredDependencyOnly()
     {
         using var srv = new LocalServer();
