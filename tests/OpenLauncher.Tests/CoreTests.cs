@@ -18,7 +18,9 @@ public class CoreTests
     public async Task BrowseVersions_ReadsManifestAndFallsBackToCache()
     {
         using var srv = new LocalServer();
+        srv.Mirror("https://piston-meta.mojang.com/", "bad");     // 返回错误页的镜像让给下一个
         srv.Mirror("https://piston-meta.mojang.com/", "meta");
+        srv.Serve("/bad/mc/game/version_manifest_v2.json", "<html>维护中</html>");
         srv.Serve("/meta/mc/game/version_manifest_v2.json", JNode.Parse(@"{""latest"":{},""versions"":[
             {""id"":""1.21"",""type"":""release"",""url"":""u1"",""sha1"":""s1"",""releaseTime"":""2024-06-13T08:24:03+00:00""},
             {""id"":""24w14potato"",""type"":""snapshot"",""url"":""u2"",""releaseTime"":""2024-04-01T12:00:00+00:00""},

@@ -36,26 +36,23 @@ public static class Http
     public static async Task<JNode> GetJsonAsync(string url, CancellationToken ct = default,
         IDictionary<string, string> headers = null, bool mirror = true, int timeoutSeconds = 30)
     {
-        var text = await SendAsync(url, () => null, headers, ct, mirror, timeoutSeconds).ConfigureAwait(false);
-        return Json(text);
+        return await SendAsync(url, () => null, headers, ct, mirror, timeoutSeconds, Json).ConfigureAwait(false);
     }
 
     public static Task<string> GetStringAsync(string url, CancellationToken ct = default) =>
-        SendAsync(url, () => null, null, ct, true, 30);
+        SendAsync(url, () => null, null, ct, true, 30, text => text);
 
     public static async Task<JNode> PostJsonAsync(string url, JNode body, IDictionary<string, string> headers = null,
         CancellationToken ct = default, bool mirror = true, int timeoutSeconds = 30)
     {
         var json = body.ToJson(false);
-        var text = await SendAsync(url, () => new StringContent(json, Encoding.UTF8, "application/json"),
-            headers, ct, mirror, timeoutSeconds).ConfigureAwait(false);
-        return Json(text);
+        return await SendAsync(url, () => new StringContent(json, Encoding.UTF8, "application/json"),
+            headers, ct, mirror, timeoutSeconds, Json).ConfigureAwait(false);
     }
 
     public static async Task<JNode> PostFormAsync(string url, IDictionary<string, string> form, CancellationToken ct = default)
     {
-        var text = await SendAsync(url, () => new FormUrlEncodedContent(form), null, ct, true, 30).ConfigureAwait(false);
-        return Json(text);
+        return await SendAsync(url, () => new FormUrlEncodedContent(form), null, ct, true, 30, Json).ConfigureAwait(false);
     }
 
     /// <summary>空的应答（如 204）得到空节点。</summary>
@@ -66,8 +63,9 @@ public static class Http
         string.Join("&", items.Where(i => i.value != null)
             .Select(i => Uri.EscapeDataString(i.key) + "=" + Uri.EscapeDataString(i.value)));
 
-    private static async Task<string> SendAsync(string url, Func<HttpContent> content, IDictionary<string, string> headers,
-        CancellationToken ct, bool mirror, int timeoutSeconds)
+    /// <summary>逐个地址尝试；某个镜像返回了解析不了的内容（如错误页）也换下一个。</summary>
+    private static async Task<T> SendAsync<T>(string url, Func<HttpContent> content, IDictionary<string, string> headers,
+        CancellationToken ct, bool mirror, int timeoutSeconds, Func<string, T> parse)
     {
         var urls = mirror ? Mirrors.Expand(url) : new List<string> { url };
         Exception last = null;
@@ -76,13 +74,13 @@ public static class Http
             ct.ThrowIfCancellationRequested();
             try
             {
-                return await SendOnceAsync(u, content(), headers, ct, timeoutSeconds).ConfigureAwait(false);
+                return parse(await SendOnceAsync(u, content(), headers, ct, timeoutSeconds).ConfigureAwait(false));
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is HttpStatusException || ex is TimeoutException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is HttpStatusException || ex is TimeoutException || ex is FormatException)
             {
                 last = ex;
                 if (urls.Count > 1) Log.Warn("请求失败 " + u + "：" + ex.Message);
