@@ -98,9 +98,12 @@ public class JavaTests
             .Set("assets", "5").Set("javaVersion", JNode.Obj().Set("majorVersion", 17))
             .Set("libraries", JNode.Arr().Add(JNode.Obj().Set("name", "com.example:lib:1.0")))
             .Set("arguments", JNode.Parse(@"{""game"":[""--username"",""${auth_player_name}"",""--uuid"",""${auth_uuid}"",""--version"",""${version_name}"",""--userType"",""${user_type}""],
-                ""jvm"":[""-Djava.library.path=${natives_directory}"",""-cp"",""${classpath}""]}")).ToJson());
+                ""jvm"":[""-Djava.library.path=${natives_directory}"",""-cp"",""${classpath}""]}"))
+            .Set("logging", JNode.Parse(@"{""client"":{""argument"":""-Dlog4j.configurationFile=${path}"",""file"":{""id"":""client-1.12.xml""}}}")).ToJson());
+        var logConfig = dir.File(Path.Combine(repo.Assets, "log_configs", "client-1.12.xml"), "<Configuration/>");
         var inst = new Instance(repo, "1.20.1");
-        inst.Settings.Set("memoryMode", "custom").Set("memoryMb", 3072).Set("jvmArgs", "-Xmx5G -Dmy.flag=1").Set("gameArgs", "--demo");
+        inst.Settings.Set("memoryMode", "custom").Set("memoryMb", 3072).Set("jvmArgs", "-Xmx5G -Dmy.flag=1").Set("gameArgs", "--demo")
+            .Set("java", LayJava(Path.Combine(dir.Path, "jre17"), "17.0.11"));   // 版本自己的 Java 优先于全局设置
         inst.SaveSettings();
         try
         {
@@ -111,7 +114,7 @@ public class JavaTests
             await LaunchService.ExportScriptAsync(inst, acc, script, new LauncherTask());
 
             var bat = File.ReadAllText(script);
-            Assert.Contains("\"" + Path.Combine(dir.Path, "jdk17", "bin", "java.exe") + "\" @\"%~dp0start.args\"", bat);
+            Assert.Contains("\"" + Path.Combine(dir.Path, "jre17", "bin", "java.exe") + "\" @\"%~dp0start.args\"", bat);
             var args = File.ReadAllLines(Path.ChangeExtension(script, ".args")).Select(a => a.Trim('"').Replace("\\\\", "\\")).ToList();
             Assert.Equal("-Xmx3072m", args[0]);
             Assert.True(args.IndexOf("-Xmx5G") > 0 && args.IndexOf("-Dmy.flag=1") > args.IndexOf("-Xmx5G"));   // 用户参数在内存参数之后
@@ -121,6 +124,7 @@ public class JavaTests
             Assert.Equal(new[] { "--username", "Steve", "--uuid", Util.OfflineUuid("Steve"), "--version", "1.20.1", "--userType", "legacy", "--demo" },
                 args.Skip(main + 1).Take(9));
             Assert.Contains("-Djava.library.path=" + inst.NativesDir, args);
+            Assert.Contains("-Dlog4j.configurationFile=" + logConfig, args);
         }
         finally { Settings.JavaPath = ""; }
     }

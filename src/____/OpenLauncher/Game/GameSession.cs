@@ -325,6 +325,10 @@ namespace OpenLauncher.Game
 
             // 所有版本都加的修正参数
             jvm.Add("-Dlog4j2.formatMsgNoLookups=true");
+            // 版本自带的 log4j 配置（Mojang 修补过的），1.7 ~ 1.16.5 只有它能防 Log4Shell
+            var logConfig = GameFiles.LoggingConfig(repo, info);
+            string logArg = info.Json["logging"]["client"]["argument"].Str;
+            if (logConfig != null && logArg != null && File.Exists(logConfig.Path)) jvm.Add(logArg.Replace("${path}", logConfig.Path));
             jvm.Add("-Dfml.ignoreInvalidMinecraftCertificates=true");
             jvm.Add("-Dfml.ignorePatchDiscrepancies=true");
             jvm.Add("-Djdk.lang.Process.allowAmbiguousCommands=true");
@@ -516,7 +520,9 @@ namespace OpenLauncher.Game
         {
             var info = inst.Info;
             bool needX86 = inst.Loaders.Any(l => l.Type == LoaderType.Forge) && Util.CompareVersion(info.McVersion, "1.17") < 0;
-            var java = await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, needX86, task, 0, 0.5).ConfigureAwait(false);
+            string setting = inst.GetSetting("java", "");
+            var java = string.IsNullOrEmpty(setting) ? null : JavaManager.Inspect(setting);   // 和启动一样：先用实例指定的 Java
+            java ??= await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, needX86, task, 0, 0.5).ConfigureAwait(false);
             var auth = await AccountService.PrepareAsync(account, task, task.Token).ConfigureAwait(false);
             GameFiles.ExtractNatives(inst.Repo, info, inst.NativesDir, java.Arch);
             string assetsRoot = GameFiles.PrepareLegacyAssets(inst.Repo, info, inst.GameDir);
