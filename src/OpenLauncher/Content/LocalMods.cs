@@ -173,7 +173,11 @@ namespace OpenLauncher.Content
             mod.FilePath = installed[0];
             mod.Enabled = true;
             mod.Update = null;
-            if (!enabled) SetEnabled(mod, false);
+            if (!enabled)
+            {
+                RecycleBin.Delete(mod.FilePath + ".disabled");   // 同名的旧版本（InstallAsync 留着的禁用副本）
+                SetEnabled(mod, false);
+            }
             mod.RaiseAll();
         }
 
