@@ -103,7 +103,7 @@ namespace OpenLauncher.UI.Pages
             {
                 var repo = _inst.Repo;
                 if (repo.HasVersion(name) || Directory.Exists(repo.VersionDir(name))) throw new Exception("已经有同名版本了");
-                string old = _inst.Id, oldDir = _inst.Dir, newDir = repo.VersionDir(name);
+                string old = _inst.Id, oldDir = _inst.Dir, newDir = repo.VersionDir(name), mc = _inst.McVersion;
                 Directory.Move(oldDir, newDir);
                 // 里面的 json 和 jar 也要改名，否则下次读取会找不到
                 void Ren(string ext)
@@ -116,6 +116,7 @@ namespace OpenLauncher.UI.Pages
                 var json = repo.VersionJson(name);
                 var j = JNode.ParseFile(json);
                 j.Set("id", name);
+                if (j["clientVersion"].IsNull) j.Set("clientVersion", mc);   // 原版改了 id 就认不出游戏版本了
                 j.SaveFile(json, true);
                 // natives 目录名带版本号，直接删掉让它下次重新解压
                 Util.TryDeleteDir(Path.Combine(newDir, old + "-natives"));
