@@ -41,8 +41,25 @@ namespace OpenLauncher.UI
                             list.Items.Remove(list.Items.Cast<object>().FirstOrDefault(x => (x as Grid)?.Tag == a));
                         }
                     };
-                    Grid.SetColumn(del, 1);
-                    g.Children.Add(del);
+                    var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+                    if (a.Type != AccountType.Offline)
+                    {
+                        var refresh = new Button { Style = S("Ghost"), ToolTip = "刷新登录", Content = new TextBlock { Text = "\uE72C", Style = S("Icon") } };
+                        refresh.Click += async delegate (object s, RoutedEventArgs e)
+                        {
+                            e.Handled = true;
+                            try
+                            {
+                                await AccountService.RefreshAsync(a, System.Threading.CancellationToken.None);
+                                Dialogs.Toast("已刷新 " + a.Name + " 的登录", MainWindow.ToastKind.Ok);
+                            }
+                            catch (Exception ex) { await Dialogs.Alert("刷新登录失败", ex.Message); }
+                        };
+                        buttons.Children.Add(refresh);
+                    }
+                    buttons.Children.Add(del);
+                    Grid.SetColumn(buttons, 1);
+                    g.Children.Add(buttons);
                     list.Items.Add(g);
                     if (a == AccountStore.Selected) list.SelectedItem = g;
                 }
