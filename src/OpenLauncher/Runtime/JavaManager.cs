@@ -11,7 +11,7 @@ using OpenLauncher.Core;
 
 namespace OpenLauncher.Game {
     public class JavaInfo {
-        public string JavawPath;
+        public string JavawPath { get; set; }
         public string Home, Version, Arch, Vendor, Source;
         public int Major;
         public bool IsJdk;
