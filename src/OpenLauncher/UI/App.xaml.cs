@@ -27,6 +27,7 @@ namespace OpenLauncher.UI
             }
 
             Settings.Load();
+            Exit += delegate { Settings.SaveNow(); };   // 防抖计时器活不过进程：退出前把没写完的设置写掉
             TaskManager.Dispatcher = Dispatcher;
             DispatcherUnhandledException += (s, ev) =>
             {
