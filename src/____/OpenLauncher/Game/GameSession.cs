@@ -150,12 +150,7 @@ namespace OpenLauncher.Game
 
             // Java
             task.Report(0.05, "选择 Java…");
-            bool needX86 = inst.Loaders.Any(l => l.Type == LoaderType.Forge) && Util.CompareVersion(info.McVersion, "1.17") < 0;
-            JavaInfo java = null;
-            string setting = inst.GetSetting("java", "");
-            if (!string.IsNullOrEmpty(setting)) java = JavaManager.Inspect(setting);   // 实例/整合包指定的 Java
-            if (java == null)
-                java = await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, needX86, task, 0.05, 0.30).ConfigureAwait(false);
+            JavaInfo java = await ChooseJavaAsync(inst, task, 0.05, 0.30).ConfigureAwait(false);
             if (java == null) throw new Exception($"找不到合适的 Java {info.JavaMajor}");
             Log.Info("使用 Java：" + java.Display + "（" + java.JavawPath + "）");
 
@@ -187,6 +182,19 @@ namespace OpenLauncher.Game
             ct.ThrowIfCancellationRequested();
             task.Report(0.95, "启动游戏…");
             return Start(inst, java, jvm, main, game);
+        }
+
+        /// <summary>启动和导出脚本共用：实例/整合包指定的 Java 优先，否则按版本要求找一个（没有就下载）。</summary>
+        private static async System.Threading.Tasks.Task<JavaInfo> ChooseJavaAsync(Instance inst, LauncherTask task, double from, double to)
+        {
+            var info = inst.Info;
+            bool needX86 = inst.Loaders.Any(l => l.Type == LoaderType.Forge) && Util.CompareVersion(info.McVersion, "1.17") < 0;
+            JavaInfo java = null;
+            string setting = inst.GetSetting("java", "");
+            if (!string.IsNullOrEmpty(setting)) java = JavaManager.Inspect(setting);   // 实例/整合包指定的 Java
+            if (java == null)
+                java = await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, needX86, task, from, to).ConfigureAwait(false);
+            return java;
         }
 
         // ====================== 默认语言 ======================
@@ -519,10 +527,7 @@ namespace OpenLauncher.Game
         public static async System.Threading.Tasks.Task<string> ExportScriptAsync(Instance inst, Account account, string path, LauncherTask task)
         {
             var info = inst.Info;
-            bool needX86 = inst.Loaders.Any(l => l.Type == LoaderType.Forge) && Util.CompareVersion(info.McVersion, "1.17") < 0;
-            string setting = inst.GetSetting("java", "");
-            var java = string.IsNullOrEmpty(setting) ? null : JavaManager.Inspect(setting);   // 和启动一样：先用实例指定的 Java
-            java ??= await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, needX86, task, 0, 0.5).ConfigureAwait(false);
+            var java = await ChooseJavaAsync(inst, task, 0, 0.5).ConfigureAwait(false);
             var auth = await AccountService.PrepareAsync(account, task, task.Token).ConfigureAwait(false);
             GameFiles.ExtractNatives(inst.Repo, info, inst.NativesDir, java.Arch);
             string assetsRoot = GameFiles.PrepareLegacyAssets(inst.Repo, info, inst.GameDir);
