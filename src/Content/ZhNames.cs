@@ -22,7 +22,7 @@ namespace OpenLauncher.Content
         private static List<KeyValuePair<string, string>> _cjkKeys;    // 逐词翻译用，键按长度降序
         private static readonly object Lock = new object();
 
-        public static IReadOnlyDictionary<string, string> Entries { get { Ensure(); return _map; } }
+        public static IReadOnlyDictionary<string, string> Entries { get { lock (Lock) { Ensure(); return _map; } } }
 
         public static void Reload()
         {
@@ -84,18 +84,20 @@ namespace OpenLauncher.Content
         public static string Translate(string query)
         {
             if (string.IsNullOrWhiteSpace(query)) return query;
-            Ensure();
+            Dictionary<string, string> map;
+            List<KeyValuePair<string, string>> cjkKeys;
+            lock (Lock) { Ensure(); map = _map; cjkKeys = _cjkKeys; }      // Reload 可能随时把两者置空
 
             string key = query.Trim();
             string en;
-            if (_map.TryGetValue(key, out en)) return en;
+            if (map.TryGetValue(key, out en)) return en;
             if (!ContainsCjk(key)) return key;
 
             // 逐词翻译（键按长度降序）：真实搜索很少整句命中词表，
             // 比如「不用安装的光影模组」整段没有条目，但「光影」「模组」都在词表里。
             var sb = new StringBuilder(key);
             bool changed = false;
-            foreach (var e in _cjkKeys)
+            foreach (var e in cjkKeys)
             {
                 if (sb.ToString().IndexOf(e.Key, StringComparison.Ordinal) >= 0)
                 {

@@ -162,9 +162,12 @@ public class ModpackTests
         Put("config/x.txt", T("cfg"));
         Put("saves/world/level.dat", T("level"));
         Put("logs/latest.log", T("log"));
+        Put("config/locked.txt", T("in use"));
 
         var outFile = Path.Combine(dir.Path, "out", "exp.mrpack");
-        await ModpackExporter.ExportMrpackAsync(inst, outFile, "Exported", "2.0", false, new LauncherTask());
+        // 游戏正占着的文件：跳过它，不在包里留一个空文件
+        using (new FileStream(Path.Combine(inst.GameDir, "config\\locked.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await ModpackExporter.ExportMrpackAsync(inst, outFile, "Exported", "2.0", false, new LauncherTask());
         using (var zip = ZipFile.OpenRead(outFile))
         {
             var index = JNode.Parse(Util.ReadZipText(zip, "modrinth.index.json"));
@@ -175,7 +178,7 @@ public class ModpackTests
             Assert.Contains("overrides/mods/custom.jar", names);
             Assert.Contains("overrides/config/x.txt", names);
             // （反斜杠形式的副本是上面在 Linux 上摆出来的，不看）
-            Assert.DoesNotContain(names, n => n.StartsWith("overrides/saves/") || n.StartsWith("overrides/logs/") || n == "overrides/mods/sodium.jar" || n.Contains("exp.json"));
+            Assert.DoesNotContain(names, n => n == "overrides/config/locked.txt" || n.StartsWith("overrides/saves/") || n.StartsWith("overrides/logs/") || n == "overrides/mods/sodium.jar" || n.Contains("exp.json"));
         }
         await ModpackExporter.ExportMrpackAsync(inst, outFile, "Exported", "2.0", true, new LauncherTask());
         using (var zip = ZipFile.OpenRead(outFile)) Assert.Contains("overrides/saves/world/level.dat", zip.Entries.Select(e => e.FullName));

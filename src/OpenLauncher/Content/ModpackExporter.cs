@@ -128,10 +128,12 @@ namespace OpenLauncher.Content
                             string fp = Path.Combine(gameDir, rel.Replace('/', '\\'));
                             try
                             {
-                                var entry = zip.CreateEntry("overrides/" + rel, NoCompress(rel) ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
-                                entry.LastWriteTime = File.GetLastWriteTime(fp);
                                 using (var src = new FileStream(fp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                                using (var dst = entry.Open()) src.CopyTo(dst);
+                                {
+                                    var entry = zip.CreateEntry("overrides/" + rel, NoCompress(rel) ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
+                                    entry.LastWriteTime = File.GetLastWriteTime(fp);
+                                    using (var dst = entry.Open()) src.CopyTo(dst);
+                                }
                             }
                             catch (IOException e) { Log.Warn("跳过无法读取的文件 " + rel + "：" + e.Message); }
                             if (i % 20 == 0 && task != null) task.Report(0.4 + 0.6 * i / Math.Max(1, overrides.Count), "打包：" + i + "/" + overrides.Count);
