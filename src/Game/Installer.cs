@@ -41,6 +41,8 @@ namespace OpenLauncher.Game
             if (Directory.Exists(dir)) throw new Exception("已经有叫 " + name + " 的版本了");
             if (req.Loader != LoaderType.None && string.IsNullOrEmpty(req.LoaderVersion))
                 throw new ArgumentException("没有选择 " + LoaderInfo.Name(req.Loader) + " 版本");
+            if ((req.Loader != LoaderType.None || req.OptiFineVersion != null) && string.Equals(name, req.McVersion, StringComparison.OrdinalIgnoreCase))
+                throw new ArgumentException("版本名不能和原版 " + req.McVersion + " 相同");
 
             double at(double f) => from + (to - from) * f;
             Func<VersionInfo, Task> after = null;
@@ -105,7 +107,7 @@ namespace OpenLauncher.Game
                     break;
                 case LoaderType.Forge:
                 case LoaderType.NeoForge:
-                    (json, after) = await ForgeAsync(req, task, from, to).ConfigureAwait(false);
+                    (json, after) = await ForgeAsync(req, name, task, from, to).ConfigureAwait(false);
                     break;
                 case LoaderType.None:
                     json = JNode.Obj();
@@ -147,12 +149,13 @@ namespace OpenLauncher.Game
         /// 和旧式安装器（install_profile.json 里的 versionInfo + universal jar）都支持。
         /// 安装器里带的库先解压到 libraries；客户端处理器在原版文件补全之后运行。
         /// </summary>
-        private static async Task<(JNode json, Func<VersionInfo, Task> after)> ForgeAsync(InstallRequest req, LauncherTask task, double from, double to)
+        private static async Task<(JNode json, Func<VersionInfo, Task> after)> ForgeAsync(InstallRequest req, string name, LauncherTask task, double from, double to)
         {
             var ct = task?.Token ?? default;
             var repo = req.Repo;
             var url = await ForgeInstallerUrlAsync(req, ct).ConfigureAwait(false);
-            var installer = Path.Combine(Paths.Temp, "installer-" + Guid.NewGuid().ToString("N") + ".jar");
+            // 放在新版本的文件夹里：安装中途失败时随文件夹一起删掉
+            var installer = Path.Combine(repo.VersionDir(name), "installer-" + Guid.NewGuid().ToString("N") + ".jar");
             await Downloader.DownloadFileAsync(new DownloadItem(url, installer), task, from, to).ConfigureAwait(false);
 
             JNode profile, json;
@@ -170,6 +173,7 @@ namespace OpenLauncher.Game
                     var target = lib.LocalPath(repo.Libraries);
                     Util.EnsureParent(target);
                     entry.ExtractToFile(Util.LP(target), true);
+                    zip.Dispose();
                     Util.TryDelete(installer);
                     return (json, null);
                 }

@@ -87,6 +87,11 @@ public class InstallTests
         var bad = new InstallRequest { Repo = repo, McVersion = "1.20.2", Loader = LoaderType.Fabric, LoaderVersion = "9.9.9", Name = "broken" };
         await Assert.ThrowsAnyAsync<System.Exception>(() => Installer.InstallAsync(bad, new LauncherTask()));
         Assert.False(Directory.Exists(repo.VersionDir("broken")));
+
+        // 与原版同名：新版本会盖掉原版的 JSON、自己继承自己
+        var fresh = new GameRepo(Path.Combine(dir.Path, "fresh"));
+        var same = new InstallRequest { Repo = fresh, McVersion = "1.20.2", Loader = LoaderType.Fabric, LoaderVersion = "0.15.11", Name = "1.20.2" };
+        await Assert.ThrowsAsync<System.ArgumentException>(() => Installer.InstallAsync(same, new LauncherTask()));
     }
 
     [Fact]
