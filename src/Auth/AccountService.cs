@@ -173,7 +173,8 @@ namespace OpenLauncher.Accounts
         private static void Touch(Account acc)
         {
             acc.LastUsed = DateTime.UtcNow;
-            if (AccountStore.Find(acc.Id) != null) AccountStore.AddOrUpdate(acc);
+            try { if (AccountStore.Find(acc.Id) != null) AccountStore.AddOrUpdate(acc); }
+            catch (Exception) { }       // 已记在日志里：账户文件写不进去不挡启动
         }
 
         private static void SetDetail(LauncherTask task, string text)

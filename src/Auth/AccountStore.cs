@@ -28,6 +28,8 @@ namespace OpenLauncher.Accounts
         private static readonly object FileLock = new object();
         private static volatile bool _loaded;
         private static List<Account> _list = new List<Account>();
+        /// <summary>Save 的快照序号：先拼好的旧快照不能盖掉已经写盘的新快照。</summary>
+        private static long _snapshot, _written;
 
         /// <summary>列表发生变化（账户页要把自己挂过来刷新）。</summary>
         public static event Action Changed;
@@ -151,12 +153,14 @@ namespace OpenLauncher.Accounts
         {
             EnsureLoaded();
             string json;
+            long seq;
             // 拼 JSON 只读内存，锁只围这里——写盘时不攥着它。
             lock (Lock)
             {
                 var arr = JNode.Arr();
                 foreach (var a in _list) arr.Add(a.ToJson());
                 json = JNode.Obj().Set("version", 1).Set("accounts", arr).ToJson(false);
+                seq = ++_snapshot;
             }
             try
             {
@@ -169,6 +173,7 @@ namespace OpenLauncher.Accounts
                 string path = Paths.Accounts;
                 lock (FileLock)
                 {
+                    if (seq < _written) return;
                     Util.EnsureParent(path);
                     string tmp = path + ".tmp";
                     File.WriteAllBytes(tmp, packed);
@@ -178,9 +183,10 @@ namespace OpenLauncher.Accounts
                         catch (Exception) { File.Delete(path); File.Move(tmp, path); }
                     }
                     else File.Move(tmp, path);
+                    _written = seq;
                 }
             }
-            catch (Exception ex) { Log.Error("保存账户列表失败", ex); }
+            catch (Exception ex) { Log.Error("保存账户列表失败", ex); throw new Exception("保存账户列表失败：" + ex.Message, ex); }
         }
 
         /// <summary>按同一对象、ID 或身份键覆盖；新账户追加。之后保存列表。</summary>

@@ -112,7 +112,8 @@ namespace OpenLauncher.UI
             if (!string.IsNullOrEmpty(warn) &&
                 !await Dialogs.Confirm("名字可能有问题", warn + "\n\n仍然使用这个名字？", "确定", "取消", false)) return;
             var acc = OfflineAuth.Create(name, null);
-            AccountStore.AddOrUpdate(acc);
+            try { AccountStore.AddOrUpdate(acc); }
+            catch (Exception ex) { await Dialogs.Alert("添加离线账号失败", ex.Message); return; }
             AccountStore.Selected = acc;
             Dialogs.Toast("已添加离线账号 " + name, MainWindow.ToastKind.Ok);
         }
