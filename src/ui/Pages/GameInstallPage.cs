@@ -54,6 +54,7 @@ namespace OpenLauncher.UI.Pages
             WithApi.Content = _loader == LoaderType.Quilt
                 ? "同时安装 Quilted Fabric API（QFAPI）" : "同时安装 Fabric API（绝大多数 Fabric Mod 都需要它）";
 
+            _cts?.Cancel();     // 切走了（包括切到不装加载器）：还没回来的版本列表作废
             LoaderVersions.ItemsSource = null;
             if (_loader == LoaderType.None)
             {
@@ -67,7 +68,6 @@ namespace OpenLauncher.UI.Pages
             LoaderLabel.Text = LoaderInfo.Name(_loader) + " 版本";
             LoaderStatus.Text = "获取中…";
             InstallButton.IsEnabled = false;
-            _cts?.Cancel();
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
             var loader = _loader;

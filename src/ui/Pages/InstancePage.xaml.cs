@@ -249,7 +249,9 @@ namespace OpenLauncher.UI.Pages
         {
             var dir = _inst.ModsDir;
             ModStats.Text = "读取中…";
-            var mods = await Task.Run(() => LocalMods.Scan(dir));
+            List<LocalMod> mods;
+            try { mods = await Task.Run(() => LocalMods.Scan(dir)); }
+            catch (Exception ex) { ModStats.Text = "读取 Mod 失败：" + ex.Message; return; }
             _mods = mods;
             ApplyModFilter();
         }
@@ -378,7 +380,7 @@ namespace OpenLauncher.UI.Pages
                 }
             }
             catch (Exception ex) { Log.Warn("读取文件夹失败：" + ex.Message); }
-            FileList.ItemsSource = list.OrderByDescending(x => x.Info).ToList();
+            FileList.ItemsSource = list.OrderByDescending(x => File.GetLastWriteTime(x.Path)).ToList();
         }
 
         void OpenFiles_Click(object sender, RoutedEventArgs e) { Util.OpenFolder(_filesDir); }
@@ -404,6 +406,7 @@ namespace OpenLauncher.UI.Pages
             var files = e.Data.GetData(DataFormats.FileDrop) as string[];
             if (files == null || _filesDir == null) return;
             Directory.CreateDirectory(_filesDir);
+            string failed = null;
             foreach (var f in files)
             {
                 try
@@ -411,8 +414,9 @@ namespace OpenLauncher.UI.Pages
                     if (File.Exists(f)) File.Copy(f, Path.Combine(_filesDir, Path.GetFileName(f)), true);
                     else if (Directory.Exists(f)) Util.CopyDir(f, Path.Combine(_filesDir, Path.GetFileName(f)), true);
                 }
-                catch { }
+                catch (Exception ex) { failed = Path.GetFileName(f) + "：" + ex.Message; }
             }
+            if (failed != null) Dialogs.Toast("没能添加 " + failed, MainWindow.ToastKind.Error);
             LoadFiles(_filesDir, _filesType, FilesHint.Text);
         }
 

@@ -284,9 +284,12 @@ namespace OpenLauncher.UI.Pages
         private async void OnGameExit(GameSession s, int code)
         {
             FlushLog();
-            _logTimer.Stop();
-            if (_session == s) _session = null;
-            RunningCard.Visibility = Visibility.Collapsed;
+            if (_session == s)      // 先开的那个退出时，后开的还在运行：日志和运行卡片留给它
+            {
+                _logTimer.Stop();
+                _session = null;
+                RunningCard.Visibility = Visibility.Collapsed;
+            }
 
             if (!MainWindow.Current.IsVisible) MainWindow.Current.Show();
             if (MainWindow.Current.WindowState == WindowState.Minimized)

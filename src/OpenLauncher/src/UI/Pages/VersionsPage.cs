@@ -52,6 +52,7 @@ public partial class VersionsPage : UserControl, IPage
 {
     private List<InstanceItem> _all = new();
     private bool _loading;
+    private int _loadGen;       // 每次加载加一：晚到的旧结果不覆盖新的
 
     public VersionsPage()
     {
@@ -75,12 +76,15 @@ public partial class VersionsPage : UserControl, IPage
     private async System.Threading.Tasks.Task LoadVersionsAsync()
     {
         var repo = GameRepo.Current;
-        _all = await System.Threading.Tasks.Task.Run(() =>
+        int gen = ++_loadGen;
+        var all = await System.Threading.Tasks.Task.Run(() =>
             repo.ListInstances()
                 .Select(InstanceItem.From)
                 .OrderByDescending(i => i.Instance.IsValid)
                 .ThenByDescending(i => SafeTime(i.Instance.Dir))
                 .ToList());
+        if (gen != _loadGen) return;
+        _all = all;
         ApplyFilter();
 
         var sel = Settings.SelectedVersion;
