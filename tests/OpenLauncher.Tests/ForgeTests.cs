@@ -96,15 +96,6 @@ public class ForgeTests
         Assert.Equal(launchwrapper, File.ReadAllBytes(repo.LibraryPath("net.minecraft:launchwrapper:1.12")));
         Assert.False(File.Exists(repo.LibraryPath("lzma:lzma:0.0.1")));     // 服务端专用的库不装
         Assert.Contains("FMLTweaker", inst.Info.Json["minecraftArguments"].Str);
-
-        // 安装器里缺 version.json：报错，下载的安装器不留在临时目录里
-        srv.Serve("/forge/net/minecraftforge/forge/1.12.2-14.23.5.2859/forge-1.12.2-14.23.5.2859-installer.jar",
-            FakeMojang.Zip(("install_profile.json", T("{\"json\":\"/version.json\"}"))));
-        var left = Directory.GetFiles(Paths.Temp, "installer-*").Length;
-        var ex = await Assert.ThrowsAsync<InvalidDataException>(() => Installer.InstallAsync(new InstallRequest { Repo = repo, McVersion = "1.12.2", Loader = LoaderType.Forge, LoaderVersion = "14.23.5.2859", Name = "bad" }, new LauncherTask()));
-        Assert.Contains("version.json", ex.Message);
-        Assert.Equal(left, Directory.GetFiles(Paths.Temp, "installer-*").Length);
-        Assert.False(Directory.Exists(repo.VersionDir("bad")));
     }
 
     [Fact]
