@@ -40,7 +40,7 @@ namespace OpenLauncher.Content
             };
             try
             {
-                using (var zip = ZipFile.OpenRead(Util.LP(path)))
+                using (var zip = ZipFile.OpenRead(Util.LongPath(path)))
                 {
                     string icon = null;
                     string text;

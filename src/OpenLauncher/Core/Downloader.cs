@@ -42,7 +42,7 @@ namespace OpenLauncher.Core
 
         public bool IsValid(bool quick = false)
         {
-            string p = Util.LP(Path);
+            string p = Util.LongPath(Path);
             if (!File.Exists(p)) return false;
             long sz = new FileInfo(p).Length;
             if (Size > 0 && sz != Size) return false;
@@ -135,7 +135,7 @@ namespace OpenLauncher.Core
             var candidates = item.Candidates();
             if (candidates.Count == 0) throw new Exception("没有下载地址");
             Exception last = null;
-            string path = Util.LP(item.Path), tmp = path + ".download";
+            string path = Util.LongPath(item.Path), tmp = path + ".download";
             foreach (var url in candidates)
             {
                 ct.ThrowIfCancellationRequested();

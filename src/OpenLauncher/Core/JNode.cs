@@ -130,12 +130,12 @@ public sealed class JNode : IEnumerable<JNode>
     }
 
     // —— 读写文本 ——
-    public static JNode ParseFile(string path) => Parse(File.ReadAllText(Util.LP(path), Encoding.UTF8));
+    public static JNode ParseFile(string path) => Parse(File.ReadAllText(Util.LongPath(path), Encoding.UTF8));
 
     public void SaveFile(string path, bool pretty = false)
     {
         Util.EnsureParent(path);
-        File.WriteAllText(Util.LP(path), ToJson(pretty), new UTF8Encoding(false));
+        File.WriteAllText(Util.LongPath(path), ToJson(pretty), new UTF8Encoding(false));
     }
 
     public static bool TryParse(string text, out JNode node)

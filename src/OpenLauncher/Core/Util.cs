@@ -20,7 +20,7 @@ namespace OpenLauncher.Core
         static string HashFile(string path, HashAlgorithm algo)
         {
             using (algo)
-            using (var fs = new FileStream(LP(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
+            using (var fs = new FileStream(LongPath(path), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1 << 16))
                 return Hex(algo.ComputeHash(fs));
         }
 
@@ -48,7 +48,7 @@ namespace OpenLauncher.Core
         }
 
         /// <summary>长路径前缀：Minecraft 原版库路径可超过 MAX_PATH(260)。</summary>
-        public static string LP(string path)
+        public static string LongPath(string path)
         {
             if (string.IsNullOrEmpty(path) || path.Length < 240 || path.StartsWith(@"\\?\")) return path;
             var full = Path.GetFullPath(path);
@@ -59,13 +59,13 @@ namespace OpenLauncher.Core
 
         public static void EnsureParent(string path)
         {
-            var dir = Path.GetDirectoryName(LP(path));
+            var dir = Path.GetDirectoryName(LongPath(path));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         }
 
         public static void TryDelete(string path)
         {
-            try { if (File.Exists(LP(path))) File.Delete(LP(path)); } catch { }
+            try { if (File.Exists(LongPath(path))) File.Delete(LongPath(path)); } catch { }
         }
 
         public static void TryDeleteDir(string path)
@@ -117,7 +117,7 @@ namespace OpenLauncher.Core
                     continue;
                 }
                 EnsureParent(target);
-                e.ExtractToFile(LP(target), true);
+                e.ExtractToFile(LongPath(target), true);
                 n++;
             }
             return n;
@@ -242,14 +242,14 @@ namespace OpenLauncher.Core
             public ushort wProcessorArchitecture;
             public ushort wReserved;
             public uint dwPageSize;
-            public IntPtr lpMin;
-            public IntPtr lpMax;
-            public IntPtr mask;
-            public uint num;
-            public uint type;
-            public uint gran;
-            public ushort level;
-            public ushort rev;
+            public IntPtr lpMinimumApplicationAddress;
+            public IntPtr lpMaximumApplicationAddress;
+            public IntPtr dwActiveProcessorMask;
+            public uint dwNumberOfProcessors;
+            public uint dwProcessorType;
+            public uint dwAllocationGranularity;
+            public ushort wProcessorLevel;
+            public ushort wProcessorRevision;
         }
 
         public static string OsArch
@@ -299,8 +299,9 @@ namespace OpenLauncher.Core
                 catch { }
                 return Environment.OSVersion.Version;
             }
-        }// 逐段数字比较"x.y.z"，用于系统规则与 Java 版本判断
+        }
 
+        /// <summary>逐段数字比较"x.y.z"，用于系统规则与 Java 版本判断</summary>
         public static int CompareVersion(string a, string b)
         {
             var pa = (a ?? "").Split('.', '-', '+', '_');

@@ -118,7 +118,7 @@ namespace OpenLauncher.Game
                 var lib = new Library(l);
                 if (lib.Maven == null || !lib.Allowed) continue;
                 var a = lib.Artifact(repo.Libraries);
-                if (a != null && string.IsNullOrEmpty(a.Url) && !File.Exists(Util.LP(a.Path))) missing.Add(lib.Name);
+                if (a != null && string.IsNullOrEmpty(a.Url) && !File.Exists(Util.LongPath(a.Path))) missing.Add(lib.Name);
             }
             return missing;
         }
@@ -210,13 +210,13 @@ namespace OpenLauncher.Game
                 else if (lib.IsNativeClassifier && string.Equals(lib.Maven.Classifier, suffix, StringComparison.OrdinalIgnoreCase))
                     nativePath = lib.Artifact(repo.Libraries)?.Path;
 
-                if (nativePath == null || !File.Exists(Util.LP(nativePath))) continue;
+                if (nativePath == null || !File.Exists(Util.LongPath(nativePath))) continue;
                 var exclude = l["extract"]["exclude"].StrList();
                 exclude.Add("META-INF/");
 
                 try
                 {
-                    using (var zip = ZipFile.OpenRead(Util.LP(nativePath)))
+                    using (var zip = ZipFile.OpenRead(Util.LongPath(nativePath)))
                     {
                         foreach (var entry in zip.Entries)
                         {
@@ -254,9 +254,9 @@ namespace OpenLauncher.Game
                 var src = Path.Combine(repo.Assets, "objects", hash.Substring(0, 2), hash);
                 var dst = Path.Combine(target, p.Key.Replace('/', '\\'));
                 if (!IsInside(target, dst)) continue;
-                if (File.Exists(src) && !File.Exists(Util.LP(dst)))
+                if (File.Exists(src) && !File.Exists(Util.LongPath(dst)))
                 {
-                    try { Util.EnsureParent(dst); File.Copy(src, Util.LP(dst)); }
+                    try { Util.EnsureParent(dst); File.Copy(src, Util.LongPath(dst)); }
                     catch { /* best effort */ }
                 }
             }

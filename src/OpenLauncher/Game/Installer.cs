@@ -172,7 +172,7 @@ namespace OpenLauncher.Game
                     if (lib == null || entry == null) throw new InvalidDataException("安装器里找不到 Forge 本体");
                     var target = lib.LocalPath(repo.Libraries);
                     Util.EnsureParent(target);
-                    entry.ExtractToFile(Util.LP(target), true);
+                    entry.ExtractToFile(Util.LongPath(target), true);
                     zip.Dispose();
                     Util.TryDelete(installer);
                     return (json, null);
@@ -187,7 +187,7 @@ namespace OpenLauncher.Game
                     var entry = rel == null ? null : zip.GetEntry("maven/" + rel);
                     if (a == null || entry == null || a.IsValid()) continue;
                     Util.EnsureParent(a.Path);
-                    entry.ExtractToFile(Util.LP(a.Path), true);
+                    entry.ExtractToFile(Util.LongPath(a.Path), true);
                 }
             }
             return (json, info => RunProcessorsAsync(req, profile, installer, info, task));
@@ -239,12 +239,12 @@ namespace OpenLauncher.Game
                 {
                     var p = procs[i];
                     var outputs = p["outputs"].Props.Select(o => (file: Value(o.Key, data, repo), sha1: Value(o.Value.Str, data, repo))).ToList();
-                    if (outputs.Count > 0 && outputs.All(o => File.Exists(Util.LP(o.file)) && string.Equals(Util.Sha1File(o.file), o.sha1, StringComparison.OrdinalIgnoreCase)))
+                    if (outputs.Count > 0 && outputs.All(o => File.Exists(Util.LongPath(o.file)) && string.Equals(Util.Sha1File(o.file), o.sha1, StringComparison.OrdinalIgnoreCase)))
                         continue;
                     task?.Report(-1, $"运行安装器处理器（{i + 1}/{procs.Count}）…");
                     var jar = Maven.Parse(p["jar"].Str).LocalPath(repo.Libraries);
                     string main;
-                    using (var z = ZipFile.OpenRead(Util.LP(jar)))
+                    using (var z = ZipFile.OpenRead(Util.LongPath(jar)))
                         main = (Util.ReadZipText(z, "META-INF/MANIFEST.MF") ?? "").Split('\n')
                             .Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("Main-Class:"))?.Substring("Main-Class:".Length).Trim()
                             ?? throw new InvalidDataException("处理器 " + p["jar"].Str + " 没有 Main-Class");
@@ -252,7 +252,7 @@ namespace OpenLauncher.Game
                     await RunJavaAsync(java, new[] { "-cp", cp, main }.Concat(p["args"].StrList().Select(a => Value(a, data, repo))),
                         "安装器处理器 " + p["jar"].Str, task?.Token ?? default).ConfigureAwait(false);
                     foreach (var o in outputs)
-                        if (!File.Exists(Util.LP(o.file)) || !string.Equals(Util.Sha1File(o.file), o.sha1, StringComparison.OrdinalIgnoreCase))
+                        if (!File.Exists(Util.LongPath(o.file)) || !string.Equals(Util.Sha1File(o.file), o.sha1, StringComparison.OrdinalIgnoreCase))
                             throw new Exception("安装器处理器的输出校验失败：" + Path.GetFileName(o.file));
                 }
             }

@@ -81,7 +81,7 @@ namespace OpenLauncher.Game
                     var lwLib = Maven.Parse("optifine:launchwrapper-of:" + lw);
                     var path = lwLib.LocalPath(repo.Libraries);
                     Util.EnsureParent(path);
-                    lwEntry.ExtractToFile(Util.LP(path), true);
+                    lwEntry.ExtractToFile(Util.LongPath(path), true);
                     libs.Add(Generated(lwLib));
                 }
                 else libs.Add(JNode.Obj().Set("name", "net.minecraft:launchwrapper:1.12"));
@@ -97,14 +97,14 @@ namespace OpenLauncher.Game
             {
                 var target = lib.LocalPath(repo.Libraries);
                 Util.EnsureParent(target);
-                if (!patcher) File.Copy(jar, Util.LP(target), true);
+                if (!patcher) File.Copy(jar, Util.LongPath(target), true);
                 else
                 {
                     // 新版 OptiFine 需要对照原版客户端打补丁，生成真正的库文件
                     var java = await JavaManager.EnsureAsync(info.JavaMajor, info.JavaComponent, false, task, to, to).ConfigureAwait(false);
                     await Installer.RunJavaAsync(java, new[] { "-cp", jar, "optifine.Patcher", repo.VersionJar(info.Id), jar, target },
                         "OptiFine 补丁程序", task?.Token ?? default).ConfigureAwait(false);
-                    if (!File.Exists(Util.LP(target))) throw new Exception("OptiFine 打补丁失败：没有生成 " + Path.GetFileName(target));
+                    if (!File.Exists(Util.LongPath(target))) throw new Exception("OptiFine 打补丁失败：没有生成 " + Path.GetFileName(target));
                 }
                 Util.TryDelete(jar);
             };
