@@ -53,11 +53,11 @@ namespace OpenLauncher.Accounts
                 if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(url))
                 {
                     // 拿不到远程版本信息时，用本地已有的
-                    string local0 = FindLocal();
-                    if (local0 != null)
+                    string localJar = FindLocal();
+                    if (localJar != null)
                     {
-                        Log.Info("使用本地已有的 authlib-injector：" + Path.GetFileName(local0));
-                        return Remember(local0);
+                        Log.Info("使用本地已有的 authlib-injector：" + Path.GetFileName(localJar));
+                        return Remember(localJar);
                     }
                     string why = metaError != null ? AccountUtil.Short(metaError) : "版本信息不完整";
                     throw new AuthException("无法获取 authlib-injector（外置登录必需）：" + why, false, metaError);
@@ -79,9 +79,9 @@ namespace OpenLauncher.Accounts
                     try
                     {
                         DownloadItem item = new DownloadItem(url, target, null, 0) { UseMirror = mirror };
-                        double pro = task != null ? task.Progress : -1;
+                        double progress = task != null ? task.Progress : -1;
                         await Downloader.RunAsync(new DownloadItem[] { item },
-                            task ?? Detached(ct), pro, pro, "下载 authlib-injector", false).ConfigureAwait(false);
+                            task ?? Detached(ct), progress, progress, "下载 authlib-injector", false).ConfigureAwait(false);
                     }
                     catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
                     {

@@ -142,14 +142,14 @@ namespace OpenLauncher.Content
                 catch (Exception ex)
                 {
                     last = ex;
-                    bool isOff = a.Url == official;
+                    bool isOfficial = a.Url == official;
                     HttpStatusException hs = ex as HttpStatusException;
                     if (hs != null)
                     {
                         if (hs.Status == 404) notFound = true;
-                        if (isOff && (hs.Status == 401 || hs.Status == 403)) officialDenied = true;
+                        if (isOfficial && (hs.Status == 401 || hs.Status == 403)) officialDenied = true;
                     }
-                    if (!isOff && mirrorError == null) mirrorError = ex;
+                    if (!isOfficial && mirrorError == null) mirrorError = ex;
                     Log.Warn("CurseForge 请求失败 " + a.Url + "：" + ex.Message);
                 }
             }
@@ -413,8 +413,8 @@ namespace OpenLauncher.Content
             // 首选 downloadUrl，缺失时用 edge.forgecdn.net；
             // edge、mediafilez 与站点下载接口作为备用地址。
             string edge = EdgeUrl(id, file);
-            string msg = f["downloadUrl"].Str;
-            cf.Url = string.IsNullOrEmpty(msg) ? edge : msg;
+            string downloadUrl = f["downloadUrl"].Str;
+            cf.Url = string.IsNullOrEmpty(downloadUrl) ? edge : downloadUrl;
             string media = MediaUrl(id, file);
             foreach (string alt in new[] { edge, media, project != null ? SiteDownloadUrl(project, id) : null })
                 if (alt != null && alt != cf.Url && !cf.AltUrls.Contains(alt)) cf.AltUrls.Add(alt);

@@ -128,7 +128,7 @@ namespace OpenLauncher.Content
                 if (f["env"]["client"].Str == "unsupported") continue;
                 string path = f["path"].Str;
                 CheckRelative(path, "files", true);
-                var entry2 = new ModpackFileEntry
+                var fileEntry = new ModpackFileEntry
                 {
                     Path = path.Replace('\\', '/'),
                     Sha1 = f["hashes"]["sha1"].Str,
@@ -137,10 +137,10 @@ namespace OpenLauncher.Content
                 };
                 foreach (string u in f["downloads"].StrList())
                     if (Uri.TryCreate(u, UriKind.Absolute, out var uri) && (uri.Scheme == "https" || uri.Scheme == "http"))
-                        entry2.Downloads.Add(u);
-                if (entry2.Downloads.Count == 0)
+                        fileEntry.Downloads.Add(u);
+                if (fileEntry.Downloads.Count == 0)
                     throw new ContentException("整合包里的 " + path + " 没有可用的下载地址");
-                info.Files.Add(entry2);
+                info.Files.Add(fileEntry);
             }
             info.OverridePrefixes.Add(info.Root + "overrides/");
             info.OverridePrefixes.Add(info.Root + "client-overrides/");
@@ -258,9 +258,9 @@ namespace OpenLauncher.Content
             if (repo == null) throw new ArgumentNullException(nameof(repo));
             var ct = task?.Token ?? CancellationToken.None;
             double Map(double x) => from + (to - from) * x;
-            void S(double x, string d) { task?.Report(Map(x), d); }
+            void Report(double x, string d) { task?.Report(Map(x), d); }
 
-            S(0, "读取整合包…");
+            Report(0, "读取整合包…");
             var info = await Task.Run(() => ReadInfo(packFile), ct).ConfigureAwait(false);
             Log.Info($"导入整合包：{info.Name} {info.Version}（{info.FormatText}，MC {info.McVersion}，{info.LoaderText}，{info.FileCount} 个文件）");
 
@@ -306,8 +306,8 @@ namespace OpenLauncher.Content
                 // 2) 解压覆盖文件
                 string gameDir = instance.Dir;
                 Directory.CreateDirectory(gameDir);
-                S(0.45, "解压覆盖文件…");
-                await Task.Run(() => ExtractOverrides(packFile, info, gameDir, id, p => S(0.45 + 0.05 * p, null), ct), ct).ConfigureAwait(false);
+                Report(0.45, "解压覆盖文件…");
+                await Task.Run(() => ExtractOverrides(packFile, info, gameDir, id, p => Report(0.45 + 0.05 * p, null), ct), ct).ConfigureAwait(false);
 
                 // 3) 下载清单里的文件
                 if (info.Format == ModpackFormat.Modrinth)
@@ -315,7 +315,7 @@ namespace OpenLauncher.Content
                 else
                     await DownloadCurseForgeAsync(info, gameDir, id, task, Map(0.5), Map(1)).ConfigureAwait(false);
 
-                S(1, "整合包导入完成");
+                Report(1, "整合包导入完成");
                 Log.Info("整合包导入完成：" + id);
                 return id;
             }
@@ -470,7 +470,7 @@ namespace OpenLauncher.Content
                             string site = CurseForgeProvider.SiteDownloadUrl(e.ProjectId, e.FileId);
                             string final = await ResolveSiteDownloadAsync(site, ct).ConfigureAwait(false);
                             string name = Uri.UnescapeDataString(new Uri(final).AbsolutePath.Split('/').Last());
-                            var f2 = new ContentFile
+                            var resolved = new ContentFile
                             {
                                 Source = ContentSource.CurseForge,
                                 ProjectId = e.ProjectId,
@@ -479,9 +479,9 @@ namespace OpenLauncher.Content
                                 DisplayName = name,
                                 Url = CurseForgeProvider.EdgeUrl(e.FileId, name) ?? final
                             };
-                            f2.AltUrls.Add(CurseForgeProvider.MediaUrl(e.FileId, name));
-                            f2.AltUrls.Add(site);
-                            lock (files) files[e.FileId] = f2;
+                            resolved.AltUrls.Add(CurseForgeProvider.MediaUrl(e.FileId, name));
+                            resolved.AltUrls.Add(site);
+                            lock (files) files[e.FileId] = resolved;
                         }
                         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                         catch (Exception ex)

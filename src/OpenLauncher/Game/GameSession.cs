@@ -310,9 +310,9 @@ namespace OpenLauncher.Game
             jvm.Add($"-Xms{Math.Min(mb, 1024)}m");
 
             // GC 参数：用户没有自己指定 GC 时才加
-            string extraPre = set["jvmArgs"].Str;
-            if (string.IsNullOrWhiteSpace(extraPre)) extraPre = Settings.JvmArgs;
-            bool userGc = !string.IsNullOrWhiteSpace(extraPre) && Regex.IsMatch(extraPre, @"-XX:\+Use\w+GC");
+            string extraJvm = set["jvmArgs"].Str;
+            if (string.IsNullOrWhiteSpace(extraJvm)) extraJvm = Settings.JvmArgs;
+            bool userGc = !string.IsNullOrWhiteSpace(extraJvm) && Regex.IsMatch(extraJvm, @"-XX:\+Use\w+GC");
             var defaultJvm = info.Json["arguments"]["default-user-jvm"];
             if (!userGc)
             {
@@ -352,7 +352,7 @@ namespace OpenLauncher.Game
             jvm.AddRange(auth.ExtraJvmArgs ?? new List<string>());
             // 用户自定义的 JVM 参数（应用设置 / 实例/整合包单独的）——放在内存参数之后，
             // 这样用户写的 -Xmx 等以最后出现的为准
-            if (!string.IsNullOrWhiteSpace(extraPre)) jvm.AddRange(Util.SplitArgs(extraPre));
+            if (!string.IsNullOrWhiteSpace(extraJvm)) jvm.AddRange(Util.SplitArgs(extraJvm));
 
             if (info.Json["arguments"]["jvm"].IsArr)
                 jvm.AddRange(ExpandArgs(info.Json["arguments"]["jvm"]).Select(Substitute));
@@ -440,11 +440,11 @@ namespace OpenLauncher.Game
                     if (i >= 0 && i + 1 < jvm.Count)
                     {
                         psi.EnvironmentVariables["CLASSPATH"] = jvm[i + 1];
-                        var jvm1 = new List<string>(jvm);
-                        jvm1.RemoveRange(i, 2);
-                        var all1 = new List<string>(jvm1) { mainClass };
-                        all1.AddRange(game);
-                        cmdline = string.Join(" ", all1.Select(Util.QuoteArg));
+                        var jvmWithoutCp = new List<string>(jvm);
+                        jvmWithoutCp.RemoveRange(i, 2);
+                        var allWithoutCp = new List<string>(jvmWithoutCp) { mainClass };
+                        allWithoutCp.AddRange(game);
+                        cmdline = string.Join(" ", allWithoutCp.Select(Util.QuoteArg));
                     }
                 }
             }

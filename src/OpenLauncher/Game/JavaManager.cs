@@ -93,9 +93,9 @@ namespace OpenLauncher.Game {
                         }
             } catch (Exception e) { Log.Warn("读取注册表里的 Java 失败：" + e.Message); }
 
-            var pf = new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
+            var programFiles = new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 }
                 .Select(Environment.GetFolderPath).Where(d => !string.IsNullOrEmpty(d));
-            foreach (var p in pf)
+            foreach (var p in programFiles)
                 foreach (var vendor in new[] { "Java", "Eclipse Adoptium", "Eclipse Foundation", "AdoptOpenJDK", "Zulu", "Microsoft", "BellSoft", "Amazon Corretto", "Semeru" }) {
                     var dir = Path.Combine(p, vendor);
                     if (Directory.Exists(dir)) homes.AddRange(Directory.GetDirectories(dir));
@@ -110,7 +110,7 @@ namespace OpenLauncher.Game {
             var runtimes = new List<string> { Paths.JavaRuntimes };
             if (!string.IsNullOrEmpty(local)) runtimes.Add(Path.Combine(local, "Packages", "Microsoft.4297127D64EC6_8wekyb3d8bbwe", "LocalCache", "Local", "runtime"));
             if (!string.IsNullOrEmpty(roaming)) runtimes.Add(Path.Combine(roaming, ".minecraft", "runtime"));
-            foreach (var p in pf) runtimes.Add(Path.Combine(p, "Minecraft Launcher", "runtime"));
+            foreach (var p in programFiles) runtimes.Add(Path.Combine(p, "Minecraft Launcher", "runtime"));
             foreach (var r in runtimes.Where(Directory.Exists)) {
                 string[] files;
                 try { files = Directory.GetFiles(r, "javaw.exe", SearchOption.AllDirectories); } catch { continue; }

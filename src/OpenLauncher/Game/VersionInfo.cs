@@ -154,8 +154,8 @@ namespace OpenLauncher.Game
         private string DetectMcVersion()
         {
             // 最好：显式标注
-            string oc = Json["openlauncher"]["mc"].Str ?? Json["clientVersion"].Str;
-            if (!string.IsNullOrEmpty(oc)) return oc;
+            string declared = Json["openlauncher"]["mc"].Str ?? Json["clientVersion"].Str;
+            if (!string.IsNullOrEmpty(declared)) return declared;
             // 继承链的最末端就是原版
             if (Chain.Count > 1) return Chain[Chain.Count - 1];
             foreach (var l in Json["libraries"])

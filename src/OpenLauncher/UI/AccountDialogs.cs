@@ -10,14 +10,14 @@ namespace OpenLauncher.UI
 {
     public static class AccountDialogs
     {
-        private static Style S(string k) { return (Style)Application.Current.FindResource(k); }
+        private static Style FindStyle(string k) { return (Style)Application.Current.FindResource(k); }
 
         public static async System.Threading.Tasks.Task ManageAsync()
         {
             while (true)
             {
                 var panel = new StackPanel();
-                var list = new ListBox { Style = S("CardList"), MaxHeight = 260 };
+                var list = new ListBox { Style = FindStyle("CardList"), MaxHeight = 260 };
                 foreach (var a in AccountStore.All)
                 {
                     var g = new Grid { Tag = a };
@@ -28,10 +28,10 @@ namespace OpenLauncher.UI
                     sp.Children.Add(new TextBlock
                     {
                         Text = a.TypeText + (a.Type == AccountType.Yggdrasil ? " · " + a.LoginName : ""),
-                        Style = S("Sub"),
+                        Style = FindStyle("Sub"),
                     });
                     g.Children.Add(sp);
-                    var del = new Button { Style = S("Ghost"), ToolTip = "删除这个账号", Content = new TextBlock { Text = "\uE74D", Style = S("Icon") } };
+                    var del = new Button { Style = FindStyle("Ghost"), ToolTip = "删除这个账号", Content = new TextBlock { Text = "\uE74D", Style = FindStyle("Icon") } };
                     del.Click += async delegate (object s, RoutedEventArgs e)
                     {
                         e.Handled = true;
@@ -44,7 +44,7 @@ namespace OpenLauncher.UI
                     var buttons = new StackPanel { Orientation = Orientation.Horizontal };
                     if (a.Type != AccountType.Offline)
                     {
-                        var refresh = new Button { Style = S("Ghost"), ToolTip = "刷新登录", Content = new TextBlock { Text = "\uE72C", Style = S("Icon") } };
+                        var refresh = new Button { Style = FindStyle("Ghost"), ToolTip = "刷新登录", Content = new TextBlock { Text = "\uE72C", Style = FindStyle("Icon") } };
                         refresh.Click += async delegate (object s, RoutedEventArgs e)
                         {
                             e.Handled = true;
@@ -68,7 +68,7 @@ namespace OpenLauncher.UI
                     panel.Children.Add(new TextBlock
                     {
                         Text = "还没有账号。离线账号可以玩单人和离线服务器；正版需要微软账号；也支持 LittleSkin 等外置登录。",
-                        Style = S("Body"),
+                        Style = FindStyle("Body"),
                         Margin = new Thickness(0, 0, 0, 10),
                     });
                 }
@@ -82,7 +82,7 @@ namespace OpenLauncher.UI
                 panel.Children.Add(new TextBlock
                 {
                     Text = "添加账号",
-                    Style = S("Sub"),
+                    Style = FindStyle("Sub"),
                     Margin = new Thickness(0, 12, 0, 6),
                 });
 
@@ -140,16 +140,16 @@ namespace OpenLauncher.UI
             Util.OpenUrl(info.VerificationUri);
 
             var panel = new StackPanel();
-            panel.Children.Add(new TextBlock { Text = "浏览器已经打开微软登录页，输入下面的代码（已复制到剪贴板）：", Style = S("Body") });
+            panel.Children.Add(new TextBlock { Text = "浏览器已经打开微软登录页，输入下面的代码（已复制到剪贴板）：", Style = FindStyle("Body") });
             panel.Children.Add(new TextBox
             {
                 Text = info.UserCode, IsReadOnly = true, FontSize = 28, FontWeight = FontWeights.Bold,
                 HorizontalContentAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 8),
                 FontFamily = new System.Windows.Media.FontFamily("Consolas"),
             });
-            var status = new TextBlock { Text = "等待你在浏览器里完成登录…", Style = S("Sub") };
+            var status = new TextBlock { Text = "等待你在浏览器里完成登录…", Style = FindStyle("Sub") };
             panel.Children.Add(status);
-            var reopen = new Button { Content = "没打开？点这里", Style = S("Ghost"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-8, 6, 0, 0) };
+            var reopen = new Button { Content = "没打开？点这里", Style = FindStyle("Ghost"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-8, 6, 0, 0) };
             reopen.Click += delegate { Util.OpenUrl(info.VerificationUri); };
             panel.Children.Add(reopen);
 
@@ -173,19 +173,19 @@ namespace OpenLauncher.UI
         private static async System.Threading.Tasks.Task AddYggdrasilAsync()
         {
             var panel = new StackPanel();
-            panel.Children.Add(new TextBlock { Text = "认证服务器（皮肤站）地址", Style = S("Sub") });
+            panel.Children.Add(new TextBlock { Text = "认证服务器（皮肤站）地址", Style = FindStyle("Sub") });
             var server = new TextBox { Text = Settings.Get("account.lastYggdrasil", "littleskin.cn"), Margin = new Thickness(0, 4, 0, 10) };
             panel.Children.Add(server);
-            panel.Children.Add(new TextBlock { Text = "邮箱 / 用户名", Style = S("Sub") });
+            panel.Children.Add(new TextBlock { Text = "邮箱 / 用户名", Style = FindStyle("Sub") });
             var user = new TextBox { Margin = new Thickness(0, 4, 0, 10) };
             panel.Children.Add(user);
-            panel.Children.Add(new TextBlock { Text = "密码", Style = S("Sub") });
+            panel.Children.Add(new TextBlock { Text = "密码", Style = FindStyle("Sub") });
             var pass = new PasswordBox { Margin = new Thickness(0, 4, 0, 0) };
             panel.Children.Add(pass);
             panel.Children.Add(new TextBlock
             {
                 Text = "使用 authlib-injector，支持 LittleSkin、Blessing Skin 等 Yggdrasil 皮肤站。密码只发给你填的服务器，不会保存。",
-                Style = S("Sub"), Margin = new Thickness(0, 10, 0, 0),
+                Style = FindStyle("Sub"), Margin = new Thickness(0, 10, 0, 0),
             });
             user.Loaded += delegate { user.Focus(); };
             if (await Dialogs.ShowAsync("外置登录", panel, new[] { "取消", "登录" }, 1, -1, 460) != 1) return;

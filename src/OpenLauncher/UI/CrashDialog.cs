@@ -46,8 +46,8 @@ namespace OpenLauncher.UI
 
             if (act == 1)
             {
-                string c = string.IsNullOrWhiteSpace(result.KeyLines) ? s.Output : result.KeyLines + "\n\n========== 完整输出 ==========\n" + s.Output;
-                await Dialogs.Long("游戏日志", c.Length > 150000 ? c.Substring(c.Length - 150000) : c);
+                string log = string.IsNullOrWhiteSpace(result.KeyLines) ? s.Output : result.KeyLines + "\n\n========== 完整输出 ==========\n" + s.Output;
+                await Dialogs.Long("游戏日志", log.Length > 150000 ? log.Substring(log.Length - 150000) : log);
             }
             else if (act == 2)
             {

@@ -10,21 +10,21 @@ namespace OpenLauncher.UI
     /// <summary>应用内弹窗（Fluent 卡片风格）。</summary>
     public static class Dialogs
     {
-        private static Style S(string key) { return (Style)Application.Current.FindResource(key); }
-        private static System.Windows.Media.Brush B(string key) { return (System.Windows.Media.Brush)Application.Current.FindResource(key); }
+        private static Style FindStyle(string key) { return (Style)Application.Current.FindResource(key); }
+        private static System.Windows.Media.Brush FindBrush(string key) { return (System.Windows.Media.Brush)Application.Current.FindResource(key); }
 
         public static Task<int> ShowAsync(string title, UIElement body, string[] buttons, int primary = 0, int danger = -1, double width = 440)
         {
             var tcs = new TaskCompletionSource<int>();
             var card = new Border
             {
-                Background = B("Card"), CornerRadius = new CornerRadius(12), Padding = new Thickness(24, 20, 24, 18),
+                Background = FindBrush("Card"), CornerRadius = new CornerRadius(12), Padding = new Thickness(24, 20, 24, 18),
                 Width = width, Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 4, Opacity = 0.25 },
             };
             var panel = new StackPanel();
             panel.Children.Add(new TextBlock
             {
-                Text = title, Style = S("H1"), Margin = new Thickness(0, 0, 0, 12), TextWrapping = TextWrapping.Wrap,
+                Text = title, Style = FindStyle("H1"), Margin = new Thickness(0, 0, 0, 12), TextWrapping = TextWrapping.Wrap,
             });
             if (body != null) panel.Children.Add(body);
             var buttonsPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
@@ -34,7 +34,7 @@ namespace OpenLauncher.UI
                 var b = new Button
                 {
                     Content = buttons[i], Margin = new Thickness(8, 0, 0, 0), MinWidth = 76,
-                    Style = i == danger ? S("DangerButton") : (i == primary ? S("Primary") : S("BaseButton")),
+                    Style = i == danger ? FindStyle("DangerButton") : (i == primary ? FindStyle("Primary") : FindStyle("BaseButton")),
                     IsDefault = i == primary,
                 };
                 b.Click += delegate { MainWindow.Current.CloseDialogContent(card); tcs.TrySetResult(idx); };
@@ -52,7 +52,7 @@ namespace OpenLauncher.UI
             return tcs.Task;
         }
 
-        public static TextBlock Text(string text) { return new TextBlock { Text = text, Style = S("Body"), TextWrapping = TextWrapping.Wrap }; }
+        public static TextBlock Text(string text) { return new TextBlock { Text = text, Style = FindStyle("Body"), TextWrapping = TextWrapping.Wrap }; }
 
         public static Task Alert(string title, string text) { return ShowAsync(title, Text(text), new[] { "知道了" }); }
 
@@ -64,7 +64,7 @@ namespace OpenLauncher.UI
         public static async Task<string> Prompt(string title, string label, string value = "", string placeholder = "")
         {
             var panel = new StackPanel();
-            if (!string.IsNullOrEmpty(label)) panel.Children.Add(new TextBlock { Text = label, Style = S("Body"), Margin = new Thickness(0, 0, 0, 8) });
+            if (!string.IsNullOrEmpty(label)) panel.Children.Add(new TextBlock { Text = label, Style = FindStyle("Body"), Margin = new Thickness(0, 0, 0, 8) });
             var box = new TextBox { Text = value, Tag = placeholder };
             panel.Children.Add(box);
             box.Loaded += delegate { box.Focus(); box.SelectAll(); };
@@ -75,8 +75,8 @@ namespace OpenLauncher.UI
         public static async Task<int> Choose(string title, string text, IList<string> options)
         {
             var panel = new StackPanel();
-            if (!string.IsNullOrEmpty(text)) panel.Children.Add(new TextBlock { Text = text, Style = S("Body"), Margin = new Thickness(0, 0, 0, 10) });
-            var list = new ListBox { Style = S("CardList"), MaxHeight = 320 };
+            if (!string.IsNullOrEmpty(text)) panel.Children.Add(new TextBlock { Text = text, Style = FindStyle("Body"), Margin = new Thickness(0, 0, 0, 10) });
+            var list = new ListBox { Style = FindStyle("CardList"), MaxHeight = 320 };
             foreach (var o in options) list.Items.Add(new TextBlock { Text = o, TextWrapping = TextWrapping.Wrap });
             if (options.Count > 0) list.SelectedIndex = 0;
             panel.Children.Add(list);
@@ -106,12 +106,12 @@ namespace OpenLauncher.UI
             panel.Children.Add(new TextBlock
             {
                 Text = "当前 " + Core.AppInfo.VersionString + "  →  新版本 " + info.Version,
-                Style = S("Body"), FontWeight = FontWeights.SemiBold,
+                Style = FindStyle("Body"), FontWeight = FontWeights.SemiBold,
             });
             panel.Children.Add(new TextBlock
             {
                 Text = "签名者 " + info.Signer + " · 来源 " + new Uri(info.FoundAt).Host + " · " + Core.Util.FormatSize(info.Size),
-                Style = S("Sub"), Margin = new Thickness(0, 4, 0, 10),
+                Style = FindStyle("Sub"), Margin = new Thickness(0, 4, 0, 10),
             });
             if (!string.IsNullOrWhiteSpace(info.Notes))
                 panel.Children.Add(new TextBox
@@ -123,7 +123,7 @@ namespace OpenLauncher.UI
             panel.Children.Add(new TextBlock
             {
                 Text = "更新文件经过发布者签名校验，可以从任意镜像下载。",
-                Style = S("Sub"), Margin = new Thickness(0, 10, 0, 0),
+                Style = FindStyle("Sub"), Margin = new Thickness(0, 10, 0, 0),
             });
             int act = await ShowAsync("发现新版本", panel, new[] { "以后再说", "立即更新" }, 1, -1, 520);
             if (act != 1) return;

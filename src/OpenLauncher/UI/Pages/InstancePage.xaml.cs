@@ -106,13 +106,13 @@ namespace OpenLauncher.UI.Pages
                 string old = _inst.Id, oldDir = _inst.Dir, newDir = repo.VersionDir(name), mc = _inst.McVersion;
                 Directory.Move(oldDir, newDir);
                 // 里面的 json 和 jar 也要改名，否则下次读取会找不到
-                void Ren(string ext)
+                void RenameFile(string ext)
                 {
                     var f = Path.Combine(newDir, old + ext);
                     if (File.Exists(f)) File.Move(f, Path.Combine(newDir, name + ext));
                 }
-                Ren(".json");
-                Ren(".jar");
+                RenameFile(".json");
+                RenameFile(".jar");
                 var json = repo.VersionJson(name);
                 var j = JNode.ParseFile(json);
                 j.Set("id", name);
@@ -159,7 +159,7 @@ namespace OpenLauncher.UI.Pages
             var s = _inst.Settings;
             Select(Isolation, s["isolation"].Str ?? "");
             Select(MemMode, s["memoryMode"].Str ?? "");
-            MemSlider.Maximum = Math.Max(4096, Util.Memory().Item1 / 1024 * 1024);
+            MemSlider.Maximum = Math.Max(4096, Util.Memory().totalMiB / 1024 * 1024);
             MemSlider.Value = s["memoryMb"].IntOr(4096);
             MemText.Text = string.Format("{0:0.##} GB", MemSlider.Value / 1024.0);
             MemCustomRow.Visibility = s["memoryMode"].Str == "custom" ? Visibility.Visible : Visibility.Collapsed;

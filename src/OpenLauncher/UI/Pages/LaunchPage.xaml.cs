@@ -84,12 +84,12 @@ namespace OpenLauncher.UI.Pages
 
             // 没选过或选的那个没了：挑最近修改的那个
             var pick = repo.ListInstances().Where(i => i.IsValid)
-                           .OrderByDescending(i => Directory_LastWrite(i.Dir)).FirstOrDefault();
+                           .OrderByDescending(i => LastWriteTime(i.Dir)).FirstOrDefault();
             if (pick != null) Settings.SelectedVersion = pick.Id;
             return pick;
         }
 
-        private static DateTime Directory_LastWrite(string dir)
+        private static DateTime LastWriteTime(string dir)
         {
             try { return Directory.GetLastWriteTime(dir); } catch { return DateTime.MinValue; }
         }
@@ -255,7 +255,7 @@ namespace OpenLauncher.UI.Pages
             _logTimer.Start();
 
             s.Line += line => { lock (_pendingLog) _pendingLog.AppendLine(line); };
-            var snape = s.Output; if (!string.IsNullOrEmpty(snape)) GameLog.Text = snape + "\n";
+            var output = s.Output; if (!string.IsNullOrEmpty(output)) GameLog.Text = output + "\n";
 
             s.WindowAppeared += () => Dispatcher.BeginInvoke(new Action(() =>
             {

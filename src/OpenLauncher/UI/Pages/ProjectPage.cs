@@ -31,7 +31,7 @@ namespace OpenLauncher.UI.Pages
 
     public partial class ProjectPage : UserControl, IPage
     {
-        readonly ContentProject _p;
+        readonly ContentProject _project;
         readonly ContentType _type;
         readonly Instance _target;
         readonly string _mc, _loader;
@@ -41,7 +41,7 @@ namespace OpenLauncher.UI.Pages
         public ProjectPage(ContentProject p, ContentType type, Instance target, string mc, string loader)
         {
             InitializeComponent();
-            _p = p;
+            _project = p;
             _type = type;
             _target = target;
             _mc = string.IsNullOrEmpty(mc) ? null : mc;
@@ -58,7 +58,7 @@ namespace OpenLauncher.UI.Pages
         {
             if (_loaded) return;
             _loaded = true;
-            Icon.Source = await RemoteImage.LoadAsync(_p.IconUrl ?? "", 128);
+            Icon.Source = await RemoteImage.LoadAsync(_project.IconUrl ?? "", 128);
             await LoadFilesAsync();
         }
 
@@ -69,8 +69,8 @@ namespace OpenLauncher.UI.Pages
             StatusBar.Visibility = Visibility.Visible;
             try
             {
-                var prov = ContentService.Get(_p.Source);
-                _files = await System.Threading.Tasks.Task.Run(() => prov.GetFilesAsync(_p.Id, null, null, System.Threading.CancellationToken.None));
+                var provider = ContentService.Get(_project.Source);
+                _files = await System.Threading.Tasks.Task.Run(() => provider.GetFilesAsync(_project.Id, null, null, System.Threading.CancellationToken.None));
                 Apply();
             }
             catch (Exception ex)
@@ -104,7 +104,7 @@ namespace OpenLauncher.UI.Pages
 
         void OnlyMatch_Click(object sender, RoutedEventArgs e) => Apply();
         void Back_Click(object sender, RoutedEventArgs e) => MainWindow.Current.Back();
-        void Web_Click(object sender, RoutedEventArgs e) { if (!string.IsNullOrEmpty(_p.WebUrl)) Util.OpenUrl(_p.WebUrl); }
+        void Web_Click(object sender, RoutedEventArgs e) { if (!string.IsNullOrEmpty(_project.WebUrl)) Util.OpenUrl(_project.WebUrl); }
 
         async void Download_Click(object sender, RoutedEventArgs e)
         {
@@ -114,10 +114,10 @@ namespace OpenLauncher.UI.Pages
 
             if (_type == ContentType.Modpack)
             {
-                string name = await Dialogs.Prompt("安装整合包", "版本名", Util.SafeFileName(_p.Title), "");
+                string name = await Dialogs.Prompt("安装整合包", "版本名", Util.SafeFileName(_project.Title), "");
                 if (string.IsNullOrWhiteSpace(name)) return;
                 var repo = GameRepo.Current;
-                TaskManager.Start("安装整合包 " + _p.Title, async t =>
+                TaskManager.Start("安装整合包 " + _project.Title, async t =>
                 {
                     Settings.SelectedVersion = await ModpackImporter.InstallFromFileAsync(repo, file, name, t);
                     TaskManager.OnUi(() => MainWindow.Current.LaunchPage.RefreshVersion());
@@ -147,7 +147,7 @@ namespace OpenLauncher.UI.Pages
 
             string mc = _target.McVersion, loader = LoaderInfo.Slug(_target.PrimaryLoader);
             bool deps = _type == ContentType.Mod;
-            string title = _p.Title;
+            string title = _project.Title;
             TaskManager.Start("下载 " + title, async t =>
             {
                 System.IO.Directory.CreateDirectory(dir);

@@ -229,13 +229,13 @@ namespace OpenLauncher.UI.Pages
                 "Java 8（1.16.5 及更早）",
             };
             var majors = new[] { 25, 21, 17, 8 };
-            var comps = new[] { "java-runtime-epsilon", "java-runtime-delta", "java-runtime-gamma", "jre-legacy" };
+            var components = new[] { "java-runtime-epsilon", "java-runtime-delta", "java-runtime-gamma", "jre-legacy" };
             var idx = await Dialogs.Choose("下载 Java", "从 Mojang 官方下载对应的 Java 运行时：", labels);
             if (idx < 0) return;
 
             TaskManager.Start($"下载 Java {majors[idx]}", async t =>
             {
-                await JavaManager.DownloadAsync(majors[idx], comps[idx], t, 0, 1);
+                await JavaManager.DownloadAsync(majors[idx], components[idx], t, 0, 1);
                 await JavaManager.ScanAsync(true);
                 TaskManager.OnUi(() =>
                 {
