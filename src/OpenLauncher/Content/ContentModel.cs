@@ -118,10 +118,10 @@ namespace OpenLauncher.Content
                 System.Globalization.DateTimeStyles.AssumeUniversal, out o) ? o.LocalDateTime : DateTime.MinValue;
         }
 
-        public static System.Threading.Tasks.Task OnUiAsync(Action a)
+        public static Task OnUiAsync(Action a)
         {
-            var d = Core.TaskManager.Dispatcher;
-            if (d == null || d.CheckAccess()) { a(); return System.Threading.Tasks.Task.CompletedTask; }
+            var d = TaskManager.Dispatcher;
+            if (d == null || d.CheckAccess()) { a(); return Task.CompletedTask; }
             return d.InvokeAsync(a).Task;
         }
 

@@ -17,7 +17,7 @@ namespace OpenLauncher.Content
 
         public static IContentProvider Modrinth => _modrinth;
         public static IContentProvider CurseForge => _curseForge;
-        public static IContentProvider Get(ContentSource s) => s == ContentSource.CurseForge ? _curseForge : (IContentProvider)_modrinth;
+        public static IContentProvider Get(ContentSource s) => s == ContentSource.CurseForge ? _curseForge : _modrinth;
 
         /// <summary>设置里选的首选来源。</summary>
         public static ContentSource PreferredSource =>
@@ -326,16 +326,16 @@ namespace OpenLauncher.Content
                 var hashes = await Task.Run(() =>
                 {
                     var arr = new string[files.Count];
-                    System.Threading.Tasks.Parallel.For(0, files.Count, new ParallelOptions { CancellationToken = ct },
+                    Parallel.For(0, files.Count, new ParallelOptions { CancellationToken = ct },
                         i => arr[i] = CachedSha1(files[i]));
                     return files.Select((f, i) => (f, arr[i])).Where(x => x.Item2 != null && !NotOnModrinth.ContainsKey(x.Item2)).ToList();
                 }, ct).ConfigureAwait(false);
                 if (hashes.Count == 0) return;
-                Dictionary<string, OpenLauncher.Core.JNode> found = await ModrinthProvider.LookupHashesAsync(
+                Dictionary<string, JNode> found = await ModrinthProvider.LookupHashesAsync(
                     hashes.Select(h => h.Item2), ct).ConfigureAwait(false);
                 foreach (var (path, hash) in hashes)
                 {
-                    if (!found.TryGetValue(hash, out OpenLauncher.Core.JNode v))
+                    if (!found.TryGetValue(hash, out JNode v))
                     { NotOnModrinth[hash] = true; continue; }   // 记下查不到的哈希，下次不再查
                     ContentFile cf = ModrinthProvider.ParseVersion(v, hash);
                     if (cf == null) continue;

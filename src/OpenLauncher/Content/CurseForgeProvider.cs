@@ -238,7 +238,7 @@ namespace OpenLauncher.Content
             for (int i = 0; i < all.Count; i += batchSize)
             {
                 JNode body = JNode.Arr();
-                foreach (string x in all.Skip(i).Take(batchSize)) body.Add((JNode)long.Parse(x));
+                foreach (string x in all.Skip(i).Take(batchSize)) body.Add(long.Parse(x));
                 JNode root = await PostAsync("/mods", JNode.Obj().Set("modIds", body), ct).ConfigureAwait(false);
                 foreach (JNode m in root["data"]) list.Add(ParseMod(m, null));
             }
@@ -353,7 +353,7 @@ namespace OpenLauncher.Content
             for (int i = 0; i < all.Count; i += batchSize)
             {
                 JNode body = JNode.Arr();
-                foreach (string x in all.Skip(i).Take(batchSize)) body.Add((JNode)long.Parse(x));
+                foreach (string x in all.Skip(i).Take(batchSize)) body.Add(long.Parse(x));
                 JNode root = await PostAsync("/mods/files", JNode.Obj().Set("fileIds", body), ct).ConfigureAwait(false);
                 foreach (JNode f in root["data"])
                 {

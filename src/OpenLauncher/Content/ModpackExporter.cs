@@ -190,7 +190,7 @@ namespace OpenLauncher.Content
                 {
                     string name = Path.GetFileName(f);
                     if (relPrefix.Length == 0 && skip.Contains(name)) continue;
-                    if (name == ".openlauncher-index.json" || name.EndsWith(".oltmp", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (name == ContentIndex.FileName || name.EndsWith(".oltmp", StringComparison.OrdinalIgnoreCase)) continue;
                     string lower = name.ToLowerInvariant();
                     // 运行时垃圾：日志、崩溃转储、客户端专属的启动器日志
                     if (lower.EndsWith(".log") || lower.StartsWith("hs_err_")) continue;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using OpenLauncher.Core;
@@ -57,10 +57,7 @@ namespace OpenLauncher.Content
                 catch { }
 
                 // 逐词翻译时先换长的（「暗影反射」「光影包」要先于「影」「包」「光」被换掉）
-                _cjkKeys = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.OrderByDescending(
-                        System.Linq.Enumerable.Where(map, kv => ContainsCjk(kv.Key)),
-                        kv => kv.Key.Length));
+                _cjkKeys = map.Where(kv => ContainsCjk(kv.Key)).OrderByDescending(kv => kv.Key.Length).ToList();
                 _map = map;
             }
         }

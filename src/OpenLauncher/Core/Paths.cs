@@ -24,7 +24,7 @@ public static class Paths
         // exe 同级能写就便携存放；不可写（只读介质等）才退回 AppData。
         var dir = CanWrite(ExeDir)
             ? Path.Combine(ExeDir, "OpenLauncher")
-            : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "OpenLauncher");
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OpenLauncher");
         Directory.CreateDirectory(dir);
         return dir;
     }
@@ -40,7 +40,7 @@ public static class Paths
     /// <summary>默认游戏目录 = <c>./.minecraft</c>（贴近原版习惯，且整组可搬迁）。</summary>
     public static string DefaultGameDir => Path.Combine(ExeDir, ".minecraft");
     public static string OfficialGameDir => Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), ".minecraft");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft");
 
     public static string Ensure(string dir)
     {

@@ -85,8 +85,8 @@ public static class Settings
     }
 
     // —— 常用设置（强类型包装，代码里不要到处书写字符串键） ——
-    public static SourceMode GameSource { get => (SourceMode)GetInt("download.gameSource", 0); set => Set("download.gameSource", (int)value); }
-    public static SourceMode ModSource { get => (SourceMode)GetInt("download.modSource", 0); set => Set("download.modSource", (int)value); }
+    public static SourceMode GameSource { get => (SourceMode)GetInt("download.gameSource", (int)SourceMode.OfficialFirst); set => Set("download.gameSource", (int)value); }
+    public static SourceMode ModSource { get => (SourceMode)GetInt("download.modSource", (int)SourceMode.OfficialFirst); set => Set("download.modSource", (int)value); }
     public static int DownloadThreads { get => Math.Max(1, Math.Min(128, GetInt("download.threads", 32))); set => Set("download.threads", value); }
     public static int SpeedLimitKb { get => GetInt("download.speedLimitKb", 0); set => Set("download.speedLimitKb", value); }
 
@@ -127,7 +127,7 @@ public static class Settings
             if (list.Count == 0)
             {
                 list.Add(new GameFolder { Name = "当前目录", Path = Paths.DefaultGameDir });
-                if (System.IO.Directory.Exists(Paths.OfficialGameDir)
+                if (Directory.Exists(Paths.OfficialGameDir)
                     && !string.Equals(Paths.OfficialGameDir, Paths.DefaultGameDir, StringComparison.OrdinalIgnoreCase))
                 {
                     list.Add(new GameFolder { Name = "官方启动器目录", Path = Paths.OfficialGameDir });

@@ -117,9 +117,9 @@ public static class TaskManager
     /// <summary>反射 Invoke 会把目标方法的异常包两层：AggregateException→TargetInvocationException→真实异常。
     /// Message 直接取就是「TargetInvocationException: Exception has been thrown by the target of an invocation.」，毫无信息量。
     /// 剥掉外壳取到真实原因（例如「用户取消了授权」）。</summary>
-    public static string Flatten(System.Exception ex)
+    public static string Flatten(Exception ex)
     {
-        if (ex is System.AggregateException aex && aex.InnerExceptions.Count > 0)
+        if (ex is AggregateException aex && aex.InnerExceptions.Count > 0)
         {
             ex = aex.InnerExceptions[0];
         }

@@ -39,7 +39,7 @@ public class CrashResult
 
     public override string ToString()
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.AppendLine("原因：");
         foreach (var r in Reasons) sb.AppendLine("  · " + r);
         if (Suggestions.Count > 0)

@@ -55,7 +55,7 @@ namespace OpenLauncher.Game
             if (File.Exists(p)) return;
             JNode.Obj()
                 .Set("profiles", JNode.Obj())
-                .Set("selectedProfile", (string)null)
+                .Set("selectedProfile", JNode.Null)
                 .Set("clientToken", Guid.NewGuid().ToString("N"))
                 .Set("launcherVersion", JNode.Obj().Set("name", "OpenLauncher").Set("format", 21))
                 .SaveFile(p, true);

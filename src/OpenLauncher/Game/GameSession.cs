@@ -132,7 +132,7 @@ namespace OpenLauncher.Game
         }
 
         // ====================== 启动 ======================
-        public static async System.Threading.Tasks.Task<GameSession> LaunchAsync(Instance inst, Account account, LauncherTask task)
+        public static async Task<GameSession> LaunchAsync(Instance inst, Account account, LauncherTask task)
         {
             var ct = task.Token;
             if (account == null) throw new Exception("还没有添加账号，先去添加一个吧（离线账号也行）");
@@ -185,7 +185,7 @@ namespace OpenLauncher.Game
         }
 
         /// <summary>启动和导出脚本共用：实例/整合包指定的 Java 优先，否则按版本要求找一个（没有就下载）。</summary>
-        private static async System.Threading.Tasks.Task<JavaInfo> ChooseJavaAsync(Instance inst, LauncherTask task, double from, double to)
+        private static async Task<JavaInfo> ChooseJavaAsync(Instance inst, LauncherTask task, double from, double to)
         {
             var info = inst.Info;
             bool needX86 = inst.Loaders.Any(l => l.Type == LoaderType.Forge) && Util.CompareVersion(info.McVersion, "1.17") < 0;
@@ -524,7 +524,7 @@ namespace OpenLauncher.Game
         }
 
         /// <summary>导出启动脚本（包含账号令牌）</summary>
-        public static async System.Threading.Tasks.Task<string> ExportScriptAsync(Instance inst, Account account, string path, LauncherTask task)
+        public static async Task<string> ExportScriptAsync(Instance inst, Account account, string path, LauncherTask task)
         {
             var info = inst.Info;
             var java = await ChooseJavaAsync(inst, task, 0, 0.5).ConfigureAwait(false);

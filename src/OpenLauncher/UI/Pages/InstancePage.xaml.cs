@@ -189,7 +189,7 @@ namespace OpenLauncher.UI.Pages
         static void Select(ComboBox box, string tag)
         {
             var it = box.Items.Cast<ComboBoxItem>().FirstOrDefault(i => string.Equals((string)i.Tag, tag, StringComparison.OrdinalIgnoreCase));
-            box.SelectedItem = it ?? (object)box.Items[0];
+            box.SelectedItem = it ?? box.Items[0];
         }
 
         static string TagOf(ComboBox box)
@@ -398,7 +398,7 @@ namespace OpenLauncher.UI.Pages
             if (!await Dialogs.Confirm("删除", "把 " + f.Name + " 放进回收站？", "删除", "取消", true)) return;
             try { RecycleBin.Delete(f.Path); }
             catch (Exception ex) { await Dialogs.Alert("删除失败", ex.Message); }
-            Tab_Checked(TabResource.IsChecked == true ? (object)TabResource : TabShader.IsChecked == true ? (object)TabShader : TabSaves.IsChecked == true ? (object)TabSaves : TabShots, null);
+            Tab_Checked(TabResource.IsChecked == true ? TabResource : TabShader.IsChecked == true ? TabShader : TabSaves.IsChecked == true ? TabSaves : TabShots, null);
         }
 
         void FileList_Drop(object sender, DragEventArgs e)

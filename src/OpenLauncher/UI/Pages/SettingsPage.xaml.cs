@@ -17,7 +17,7 @@ namespace OpenLauncher.UI.Pages
             InitializeComponent();
             foreach (var (name, hex) in Theme.Presets)
             {
-                var b = new System.Windows.Controls.Button
+                var b = new Button
                 {
                     Style = (Style)FindResource("Ghost"), ToolTip = name, Padding = new Thickness(3),
                     Margin = new Thickness(0, 0, 6, 6), Tag = hex,
@@ -58,15 +58,15 @@ namespace OpenLauncher.UI.Pages
         void Jump_Checked(object sender, RoutedEventArgs e)
         {
             if (!IsLoaded) return;
-            ScrollTo((string)((System.Windows.Controls.RadioButton)sender).CommandParameter);
+            ScrollTo((string)((RadioButton)sender).CommandParameter);
         }
 
-        static void Select(System.Windows.Controls.ComboBox box, string tag)
+        static void Select(ComboBox box, string tag)
         {
             box.SelectedItem = box.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == tag) ?? box.Items[0];
         }
 
-        static string TagOf(System.Windows.Controls.ComboBox box)
+        static string TagOf(ComboBox box)
             => (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
 
         void Load()
@@ -76,7 +76,7 @@ namespace OpenLauncher.UI.Pages
             Select(AfterLaunch, Settings.AfterLaunch);
             MemAuto.IsChecked = Settings.MemoryAuto;
             var (total, _) = Util.Memory();
-            MemSlider.Maximum = System.Math.Max(4096, total / 1024 * 1024);
+            MemSlider.Maximum = Math.Max(4096, total / 1024 * 1024);
             MemSlider.Value = Settings.MemoryMb;
             UpdateMemText();
             WinW.Text = Settings.WindowWidth.ToString();

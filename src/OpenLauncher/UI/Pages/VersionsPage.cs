@@ -73,11 +73,11 @@ public partial class VersionsPage : UserControl, IPage
         _ = LoadVersionsAsync();
     }
 
-    private async System.Threading.Tasks.Task LoadVersionsAsync()
+    private async Task LoadVersionsAsync()
     {
         var repo = GameRepo.Current;
         int gen = ++_loadGen;
-        var all = await System.Threading.Tasks.Task.Run(() =>
+        var all = await Task.Run(() =>
             repo.ListInstances()
                 .Select(InstanceItem.From)
                 .OrderByDescending(i => i.Instance.IsValid)
@@ -108,13 +108,13 @@ public partial class VersionsPage : UserControl, IPage
         Empty.Visibility = _all.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void Search_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e) => ApplyFilter();
+    private void Search_TextChanged(object sender, TextChangedEventArgs e) => ApplyFilter();
 
-    private void Refresh_Click(object sender, System.Windows.RoutedEventArgs e) => _ = LoadVersionsAsync();
+    private void Refresh_Click(object sender, RoutedEventArgs e) => _ = LoadVersionsAsync();
 
-    private void Back_Click(object sender, System.Windows.RoutedEventArgs e) => MainWindow.Current.Back();
+    private void Back_Click(object sender, RoutedEventArgs e) => MainWindow.Current.Back();
 
-    private void GoDownload_Click(object sender, System.Windows.RoutedEventArgs e) =>
+    private void GoDownload_Click(object sender, RoutedEventArgs e) =>
         MainWindow.Current.GoTab("download");
 
     // ---- 游戏目录 ----
@@ -141,9 +141,9 @@ public partial class VersionsPage : UserControl, IPage
     }
 
     private static InstanceItem ItemOf(object sender) =>
-        (sender as System.Windows.FrameworkElement)?.DataContext as InstanceItem;
+        (sender as FrameworkElement)?.DataContext as InstanceItem;
 
-    private void LaunchItem_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void LaunchItem_Click(object sender, RoutedEventArgs e)
     {
         var item = ItemOf(sender);
         Select(item);
@@ -151,17 +151,17 @@ public partial class VersionsPage : UserControl, IPage
         _ = MainWindow.Current.LaunchPage.LaunchAsync(item.Instance);
     }
 
-    private void SettingsItem_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void SettingsItem_Click(object sender, RoutedEventArgs e)
     {
         var item = ItemOf(sender);
         Select(item);
         MainWindow.Current.Push(new InstancePage(item.Instance));
     }
 
-    private void FolderItem_Click(object sender, System.Windows.RoutedEventArgs e) =>
+    private void FolderItem_Click(object sender, RoutedEventArgs e) =>
         Util.OpenFolder(ItemOf(sender).Instance.Dir);
 
-    private async void ImportPack_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void ImportPack_Click(object sender, RoutedEventArgs e)
     {
         var file = Pickers.PickFile("选择整合包", "整合包 (*.mrpack;*.zip)|*.mrpack;*.zip|所有文件|*.*");
         if (file == null) return;
@@ -183,7 +183,7 @@ public partial class VersionsPage : UserControl, IPage
         MainWindow.Current.ToggleTasks(true);
     }
 
-    private void AddFolder_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void AddFolder_Click(object sender, RoutedEventArgs e)
     {
         var dir = Pickers.PickFolder("选择一个 .minecraft 文件夹");
         if (dir == null) return;
@@ -194,7 +194,7 @@ public partial class VersionsPage : UserControl, IPage
         AddFolder(dir, System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(dir)) ?? "游戏目录");
     }
 
-    private void NewFolder_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void NewFolder_Click(object sender, RoutedEventArgs e)
     {
         var sel = Pickers.PickFolder("选择新游戏目录的位置（会在里面创建 .minecraft）");
         if (sel == null) return;
@@ -213,12 +213,12 @@ public partial class VersionsPage : UserControl, IPage
         LoadFolders();
     }
 
-    private void OpenFolder_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void OpenFolder_Click(object sender, RoutedEventArgs e)
     {
         if (Folders.SelectedItem is GameFolder f) Util.OpenFolder(f.Path);
     }
 
-    private async void RenameFolder_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void RenameFolder_Click(object sender, RoutedEventArgs e)
     {
         if (Folders.SelectedItem is not GameFolder f) return;
         var name = await Dialogs.Prompt("重命名", "显示名称", f.Name);
@@ -230,7 +230,7 @@ public partial class VersionsPage : UserControl, IPage
         LoadFolders();
     }
 
-    private void RemoveFolder_Click(object sender, System.Windows.RoutedEventArgs e)
+    private void RemoveFolder_Click(object sender, RoutedEventArgs e)
     {
         if (Folders.SelectedItem is not GameFolder f) return;
         var list = Settings.GameFolders.Where(x => !string.Equals(x.Path, f.Path, StringComparison.OrdinalIgnoreCase)).ToList();
