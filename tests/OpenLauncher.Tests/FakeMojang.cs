@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using OpenLauncher.Core;
@@ -15,7 +16,7 @@ internal static class FakeMojang
     public static string Sha1(byte[] b) => Convert.ToHexString(SHA1.HashData(b)).ToLowerInvariant();
 
     public static byte[] Zip(params (string name, string text)[] entries) =>
-        Zip(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(entries, e => (e.name, Encoding.UTF8.GetBytes(e.text)))));
+        Zip(entries.Select(e => (e.name, Encoding.UTF8.GetBytes(e.text))).ToArray());
 
     public static byte[] Zip(params (string name, byte[] data)[] entries)
     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -41,7 +42,7 @@ public sealed class LocalServer : IDisposable
     public void Remove(string path) => _routes.TryRemove(path, out _);
     private readonly ConcurrentDictionary<string, (string name, string value)> _headers = new();
     public void Header(string path, string name, string value) => _headers[path] = (name, value);
-    public int Count(string path) => System.Linq.Enumerable.Count(Requests, r => r.Path == path);
+    public int Count(string path) => Requests.Count(r => r.Path == path);
 
     private async Task LoopAsync()
     {
